@@ -1,10 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.UI;
+using Serilog;
+
 namespace ValneZa.AppFunctions;
 
 public static class Hdl_Notifications
 {
     private static Dictionary<string, object> _notToShowAgain = new Dictionary<string, object>();
 
-    public static void ShowError(string message, bool logError, string? addlInfo = null, Exception? ex = null)
+    public static void ShowError(string message, bool logError = false, string? addlInfo = null, Exception? ex = null)
     {
         var dialog = new TaskDialog("Error");
         dialog.MainIcon = TaskDialogIcon.TaskDialogIconError;
@@ -28,7 +34,7 @@ public static class Hdl_Notifications
         }
     }
 
-    public static void ShowWarning(string message, bool logWarning)
+    public static void ShowWarning(string message, bool logWarning = false)
     {
         if (_notToShowAgain.ContainsKey(message))
         {

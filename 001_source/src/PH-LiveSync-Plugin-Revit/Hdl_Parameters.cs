@@ -614,7 +614,7 @@ namespace ValneZa
 
             return null;
         }
-        public static bool GetAsBoolean(Element curElem, string paramName)
+        public static bool GetAsBoolean(this Element curElem, string paramName)
         {
             Parameter curParam;
             if ((curParam = GetParameterByName(curElem, paramName, out _)) != null)

@@ -73,7 +73,8 @@ namespace ValneZa.Commands
             )
         {
             frmShadingAnalysis formShA = new frmShadingAnalysis(); // Get their values and run the method
-            formShA.ShowDialog();
+            if (formShA.ShowDialog() == System.Windows.Forms.DialogResult.OK) return ExecuteWindowShadingAnalysis(uiDoc, app, button);
+            button.CommandCancelled = true;
 
             // Check if the command was cancelled and set appropriate result
             if (button.CommandCancelled)

@@ -73,9 +73,9 @@ namespace ValneZa.Commands
             var view = uiDoc.ActiveView;
             if (view.Name == "PH Live Sync - Synched Elements" | view.Name == "PH Live Sync - Building Elements With Other Face Areas Associated" | view.Name == "PH Live Sync - Radiation Gains (Heating Period)" | view.Name == "PH Live Sync - Radiation Loads (Cooling Period)")
             {
-                var resultDialog = Hdl_Notifications.AskUser("Would you like to change the view first?", $"The current view has view filters applied that will prevent face selections from being highlighted.{Environment.NewLine}{Environment.NewLine}It is recommended that you choose an alternative view.{Environment.NewLine}{Environment.NewLine}Continue anyway?", true);
+                var continueInView = Hdl_Notifications.AskUser("Would you like to change the view first?", $"The current view has view filters applied that will prevent face selections from being highlighted.{Environment.NewLine}{Environment.NewLine}It is recommended that you choose an alternative view.{Environment.NewLine}{Environment.NewLine}Continue anyway?", true);
 
-                if (!resultDialog) return Result.Cancelled;
+                if (!continueInView) return Result.Cancelled;
             }
 
             #endregion

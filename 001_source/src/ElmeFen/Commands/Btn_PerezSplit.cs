@@ -481,12 +481,12 @@ namespace ValneZa.Commands
 				var sum = jan.Sum();
 				return hoursOfDaylightDayTarget / sum;
 			}
-			else if (nthDayOfYear > 31 && nthDayOfYear <= 60) //feb
+			else if (nthDayOfYear > 31 && nthDayOfYear <= 59) //feb
 			{
 				var sum = feb.Sum();
 				return hoursOfDaylightDayTarget / sum;
 			}
-			else if (nthDayOfYear > 60 && nthDayOfYear <= 90) //mar
+			else if (nthDayOfYear > 59 && nthDayOfYear <= 90) //mar
 			{
 				var sum = mar.Sum();
 				return hoursOfDaylightDayTarget / sum;

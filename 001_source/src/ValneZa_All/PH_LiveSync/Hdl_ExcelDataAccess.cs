@@ -34,7 +34,6 @@ public class ExcelDataAccess : IDisposable
         // saving the workbook if it is already open in Excel before opening it with EPPlus
         saveIfOpen();
 
-        ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
         if (password == null)
             Package = new ExcelPackage(new FileInfo(FilePath));
         else
@@ -247,7 +246,10 @@ public class ExcelDataAccess : IDisposable
         if (format.FontColor != null)
             cell.Style.Font.Color.SetColor((Color)format.FontColor);
         if (format.FillColor != null)
-            cell.Style.Fill.SetBackground((Color)format.FillColor, ExcelFillStyle.Solid);
+        {
+            cell.Style.Fill.PatternType = ExcelFillStyle.Solid;
+            cell.Style.Fill.BackgroundColor.SetColor((Color)format.FillColor);
+        }
 
         if (format.BorderTop != null)
         {

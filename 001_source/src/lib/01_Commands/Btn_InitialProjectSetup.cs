@@ -1,3 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Serilog;
+using ValneZa.AppFunctions;
+using Properties = ValneZa_Resources.Properties;
+using Bitmap = System.Drawing.Bitmap;
+
 namespace ValneZa.Commands;
 
 /// <summary>
@@ -51,6 +64,8 @@ public class Btn_InitialProjectSetup : AbstractButton, IButtonData
 
         var DataSync = new PHDataSync(Hdl_FilesIO.ParameterDataFile);
 
+        Dictionary<string, HashSet<string>> totalParamsWithCategories;
+        List<string> newParams, failParams;
         using (Transaction t = new Transaction(doc))
         {
             t.Start("Initialize PH Live Sync");
@@ -59,9 +74,9 @@ public class Btn_InitialProjectSetup : AbstractButton, IButtonData
             if (button?.CommandCancelled ?? false) return Result.Cancelled;
 
             createParameters(doc, DataSync
-                            , out var totalParamsWithCategories
-                            , out var newParams
-                            , out var failParams);
+                            , out totalParamsWithCategories
+                            , out newParams
+                            , out failParams);
             if (button?.CommandCancelled ?? false) return Result.Cancelled;
 
             importThermalBridgeFamily(doc);
@@ -171,12 +186,12 @@ public class Btn_InitialProjectSetup : AbstractButton, IButtonData
         // Set paramtype based on previous values, if existing. I.e. instance based on determinator 0 (all instance).
         var definitionsWithTypes = DataSync.GetParameterDefinitions().
                                             Where(e => e.Definition is not null).
-                                            Select(e => ((Definition Definition, bool IsInstance))(e.Definition, e.IsInstance));
+                                            Select(e => ((Definition Definition, object paramGroup))(e.Definition, e.BuiltInParameterGroup));
 
         var tupleResult = Hdl_Parameters.AddSharedParameters(doc, definitionsWithTypes, totalParamsWithCategories);
 
-        newParams = tupleResult.CreateSuccess;
-        failParams = tupleResult.CreateFail;
+        newParams = tupleResult.Shared;
+        failParams = tupleResult.Missing;
 
         //Re-set original before finishing
         doc.Application.SharedParametersFilename = originalSharedParameterFile;

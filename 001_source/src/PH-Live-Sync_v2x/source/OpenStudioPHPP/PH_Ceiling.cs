@@ -85,8 +85,7 @@ namespace ValneZa
       }
 
       // Collect the bottom faces
-      var bottomFaces = HostObjectUtils.GetBottomFaces(RevitElement as HostObject);
-      foreach (Reference faceId in bottomFaces)
+      foreach (Reference faceId in getEnvelopeFaces())
       {
         var pFace = RevitElement.GetGeometryObjectFromReference(faceId) as PlanarFace;
         if (pFace != null)
@@ -103,6 +102,10 @@ namespace ValneZa
           }
         }
       }
+    }
+    protected virtual IList<Reference> getEnvelopeFaces()
+    {
+      return HostObjectUtils.GetBottomFaces(RevitElement as HostObject);
     }
     #endregion
 
