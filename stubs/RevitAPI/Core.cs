@@ -177,6 +177,7 @@ namespace Autodesk.Revit.DB
         ELEM_FAMILY_PARAM = -1002053,
         LEVEL_PARAM = -1007000,
         LEVEL_ELEV = -1007003,
+        DATUM_TEXT = -1002500,
         ROOM_NAME = -1006920,
         ROOM_NUMBER = -1006921,
         ROOM_AREA = -1006902,

@@ -266,6 +266,7 @@ namespace Autodesk.Revit.DB
             FamilySymbol symbol = doc.Add(new FamilySymbol(family, TypeName(t)));
             symbol.Own.Add(doc.BuiltIn(BuiltInParameter.SYMBOL_NAME_PARAM, "Type Name", SpecTypeId.String.Text));
             symbol.Values[symbol.Own[0]] = symbol.Name;
+            builtIn(symbol, BuiltInParameter.ELEM_FAMILY_PARAM, "Family", null, family.Id);
             JToken own = t is JObject o ? o["parameters"] : null;
             foreach (JObject declared in new[] { f["parameters"], own }.OfType<JObject>())
             {
@@ -354,6 +355,7 @@ namespace Autodesk.Revit.DB
                 case "Levels":
                     var newLevel = new Level(doc, name ?? "Level");
                     builtIn(newLevel, BuiltInParameter.LEVEL_ELEV, "Elevation", SpecTypeId.Length, length(e, "elevation", 0));
+                    builtIn(newLevel, BuiltInParameter.DATUM_TEXT, "Name", SpecTypeId.String.Text, newLevel.Name);
                     added = doc.Add(newLevel, id);
                     break;
                 case "Walls":

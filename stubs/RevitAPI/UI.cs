@@ -193,6 +193,8 @@ namespace Autodesk.Revit.UI
                 foreach (var link in links)
                     if (string.Equals(link.Text, answer, StringComparison.OrdinalIgnoreCase) || string.Equals(link.Id.ToString(), answer, StringComparison.OrdinalIgnoreCase))
                         return (TaskDialogResult)link.Id;
+                // links only: "Close" is the title bar's close button, which Revit answers with Cancel
+                if (choices.Count == 0 && string.Equals(answer, "Close", StringComparison.OrdinalIgnoreCase)) return TaskDialogResult.Cancel;
                 return choices.Cast<TaskDialogResult?>().FirstOrDefault(c => string.Equals(c.ToString(), answer, StringComparison.OrdinalIgnoreCase));
             }
 

@@ -18,6 +18,7 @@ namespace RevitHost
         private const string Usage = "usage: mono RevitHost.exe MODEL.json [--answer A]... [--pick ID[:FACE]]... "
             + "[--select ID]... [--open PATH]... [--dump] COMMAND...";
         private static readonly Dictionary<WinForms.Form, int> defaultsTaken = new Dictionary<WinForms.Form, int>();
+        private static WinForms.Form clicking;
 
         [STAThread]
         public static int Main(string[] args)
@@ -40,6 +41,7 @@ namespace RevitHost
             Interaction.Reset();
             Interaction.Output = output;
             defaultsTaken.Clear();
+            clicking = null;
             string model = null;
             bool dump = false;
             var selection = new List<ElementId>();
@@ -85,7 +87,6 @@ namespace RevitHost
             }
             try
             {
-
                 var ctrlApp = new UIControlledApplication();
                 var apps = new List<IExternalApplication>();
                 foreach (var (assembly, className) in addIns)
@@ -96,9 +97,6 @@ namespace RevitHost
                         apps.Add(app);
                         return started;
                     }));
-                foreach (Autodesk.Windows.RibbonTab tab in Autodesk.Windows.ComponentManager.Ribbon.Tabs)
-                    foreach (RibbonPanel panel in ctrlApp.GetRibbonPanels(tab.Name))
-                        output.WriteLine("Ribbon " + tab.Name + " / " + panel.Name + ": " + string.Join(", ", panel.GetItems().Select(i => i.ItemText)));
 
                 UIDocument uiDoc;
                 try { uiDoc = new UIApplication(new Autodesk.Revit.ApplicationServices.Application()).OpenAndActivateDocument(model); }
@@ -162,29 +160,37 @@ namespace RevitHost
         private static void answerModalForm(TextWriter output)
         {
             WinForms.Form form = WinForms.Application.OpenForms.Cast<WinForms.Form>().LastOrDefault(f => f.Modal && f.Visible);
-            if (form == null) return;
+            if (form == null || form == clicking) return;
             List<WinForms.Control> controls = controlsOf(form).ToList();
             output.WriteLine("[" + form.Text + "]");
             foreach (WinForms.Label label in controls.OfType<WinForms.Label>().Where(l => !string.IsNullOrWhiteSpace(l.Text)))
-                output.WriteLine("  " + label.Text);
+                foreach (string line in label.Text.Replace("\r\n", "\n").Split('\n'))
+                    output.WriteLine("  " + line);
             List<WinForms.Button> buttons = controls.OfType<WinForms.Button>().ToList();
             output.WriteLine("  " + string.Join(" ", buttons.Select(b => "[" + b.Text.Replace("&", "") + "]")));
 
-            string answer = Interaction.Answers.Count > 0 ? Interaction.Answers.Dequeue() : null;
-            WinForms.IButtonControl button = answer == null ? null : buttons.FirstOrDefault(b =>
-                string.Equals(b.Text.Replace("&", ""), answer.Replace("&", ""), StringComparison.OrdinalIgnoreCase));
-            if (answer != null && button == null) output.WriteLine("  (no button \"" + answer + "\")");
-            if (button == null)
+            // The next queued answer if it names a button (else it stays for the next dialog), as TaskDialog takes them
+            string answer = Interaction.Answers.Count > 0 ? Interaction.Answers.Peek().Replace("&", "") : null;
+            WinForms.IButtonControl button = answer == null ? null
+                : buttons.FirstOrDefault(b => string.Equals(b.Text.Replace("&", ""), answer, StringComparison.OrdinalIgnoreCase));
+            if (button != null) Interaction.Answers.Dequeue();
+            else
             {
-                // No answer: the accept button, then (if the form stays open) the cancel button, then close it
+                // No fitting answer: the accept button, then (if the form stays open) the cancel button, then close it
                 var fallbacks = new[] { form.AcceptButton, form.CancelButton }.Where(b => b != null).ToList();
                 defaultsTaken.TryGetValue(form, out int taken);
                 defaultsTaken[form] = taken + 1;
                 button = taken < fallbacks.Count ? fallbacks[taken] : null;
             }
             output.WriteLine("  -> " + (button is WinForms.Control c ? c.Text.Replace("&", "") : "(closed)"));
-            if (button != null) button.PerformClick();
-            else form.Close();
+            // Clicked after this tick returns: Mono's timer does not tick inside its own Tick, so a dialog the click opens would block
+            clicking = form;
+            form.BeginInvoke(new Action(() =>
+            {
+                clicking = null;
+                if (button != null) button.PerformClick();
+                else form.Close();
+            }));
         }
 
         private static IEnumerable<WinForms.Control> controlsOf(WinForms.Control parent)
