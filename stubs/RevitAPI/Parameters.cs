@@ -14,6 +14,7 @@ namespace Autodesk.Revit.DB
 
         public string Name { get; internal set; }
         public ForgeTypeId GetDataType() => Spec ?? new ForgeTypeId();
+        public ForgeTypeId GetGroupTypeId() => Group;
     }
 
     public class ExternalDefinition : Definition

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Autodesk.Revit.DB;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -51,8 +50,7 @@ namespace ValneZa.Tests
                 InternalDefinition definition = element.GetDefinition();
                 Assert.Equal(p.Name, definition.Name);
                 Assert.Equal(p.ValueType, Hdl_Conversions.ParameterDataTypeFromForgeId(definition.GetDataType().TypeId));
-                var group = (ForgeTypeId)typeof(Definition).GetField("Group", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(definition);
-                Assert.Equal(((ForgeTypeId)typeof(GroupTypeId).GetProperty(p.ParameterGroup.Replace(" ", "")).GetValue(null)).TypeId, group.TypeId);
+                Assert.Equal(("Energy Analysis", GroupTypeId.EnergyAnalysis.TypeId), (p.ParameterGroup, definition.GetGroupTypeId().TypeId));
                 var binding = Assert.IsType<InstanceBinding>(doc.ParameterBindings[definition]);
                 Assert.Equal(created[p.Name].OrderBy(c => c), binding.Categories.Select(c => c.Name).OrderBy(c => c));
             }
@@ -119,12 +117,14 @@ namespace ValneZa.Tests
             string phpp = TestFiles.CopyPhpp("10.4");
             JObject model = BareHouse(phpp, "PHPP Sync", "PHPP Filename");
             var (_, before) = TestFiles.Run(model, "--answer", "Yes", "Btn_PushToPHPP");
+            Assert.Contains("There are PHPP parameters missing from this document.", before);
             Assert.Contains("Btn_PushToPHPP: Failed", before);
 
-            var (doc, output) = TestFiles.Run(model, "--answer", "Yes", "Btn_InitialProjectSetup", "Btn_PushToPHPP");
+            var (_, output) = TestFiles.Run(model, "--answer", "Yes", "--answer", "Close", "Btn_InitialProjectSetup", "Btn_PushToPHPP");
             Assert.Contains("created 26 of the 28 parameters", output);
+            Assert.DoesNotContain("parameters missing", output);
             Assert.Contains("Btn_PushToPHPP: Succeeded", output);
-            Assert.Equal("30", TestFiles.Cell(phpp, "Areas", "F41")); // the west wall, 10 m x 3 m
+            Assert.Equal(("Wall 000020", "24"), (TestFiles.Cell(phpp, "Areas", "C42"), TestFiles.Cell(phpp, "Areas", "F42"))); // 8 m x 3 m
         }
     }
 }

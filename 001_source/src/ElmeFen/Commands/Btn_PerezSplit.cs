@@ -450,7 +450,7 @@ namespace ValneZa.Commands
 				//Day angle, j
 				double jRadians = (n - 1) * 0.9863013698630136;
 				//solar declination
-				double dRadians = 57.29577951308232 * (0.006918 - 0.399912 * Math.Cos(((jRadians)) * (Math.PI / 180)) + 0.070257 * Math.Sin(((jRadians)) * (Math.PI / 180)) - 0.006758 * Math.Cos(2 * ((jRadians)) * (Math.PI / 180)) + 0.00907 * Math.Sin(2 * ((jRadians)) * (Math.PI / 180)) - 0.002697 * Math.Cos(3 * ((jRadians)) * (Math.PI / 180)) + 0.00148 * Math.Sin(3 * ((jRadians)) * (Math.PI / 180)));
+				double dRadians = 57.29577951308232 * (0.006918 - 0.399912 * Math.Cos(((jRadians)) * (Math.PI / 180)) + 0.070257 * Math.Sin(((jRadians)) * (Math.PI / 180)) - 0.006758 * Math.Cos(2 * ((jRadians)) * (Math.PI / 180)) + 0.000907 * Math.Sin(2 * ((jRadians)) * (Math.PI / 180)) - 0.002697 * Math.Cos(3 * ((jRadians)) * (Math.PI / 180)) + 0.00148 * Math.Sin(3 * ((jRadians)) * (Math.PI / 180)));
 				//Hour angle at sunrise/sunset
 				double wsRadians = (2d / 15) * Math.Acos(-Math.Tan((latitude) * (Math.PI / 180)) * Math.Tan((dRadians) * (Math.PI / 180))) * 57.29577951308232;
 				//Assign the value to the month/day
