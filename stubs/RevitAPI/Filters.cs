@@ -107,7 +107,7 @@ namespace Autodesk.Revit.DB
 
         public LogicalAndFilter(IList<ElementFilter> filters, bool inverted = false) : base(inverted)
         {
-            this.filters = filters.ToList();
+            this.filters = filters.Count > 0 ? filters.ToList() : throw new RevitArgumentException("The filter collection is empty.");
         }
 
         public LogicalAndFilter(ElementFilter filter1, ElementFilter filter2) : this(new List<ElementFilter> { filter1, filter2 })

@@ -154,6 +154,7 @@ namespace Autodesk.Revit.DB
         internal ElementId MaterialFor(string category) =>
             materials.TryGetValue(category, out ElementId id) && GetElement(id) != null ? id : ElementId.InvalidElementId;
 
+        // Default materials of the categories; generic models have none (their faces report no material, as by category in Revit)
         internal void AddDefaults()
         {
             Add(new ViewFamilyType(this, "3D View", ViewFamily.ThreeDimensional));
@@ -161,7 +162,7 @@ namespace Autodesk.Revit.DB
             ActiveView = Add(new View3D(this, "{3D}"));
             Add(new FillPatternElement(this, "<Solid fill>"));
             foreach (var (category, name) in new[] { ("Walls", "Default Wall"), ("Floors", "Default Floor"), ("Roofs", "Default Roof"),
-                ("Ceilings", "Default Ceiling"), ("Generic Models", "Default Generic Model"), ("Glass", "Glass") })
+                ("Ceilings", "Default Ceiling"), ("Glass", "Glass") })
                 materials[category] = Material.Create(this, name);
         }
     }

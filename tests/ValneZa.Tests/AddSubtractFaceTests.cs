@@ -33,8 +33,8 @@ namespace ValneZa.Tests
         private static double m2(Document doc, long id, string name) => param(doc, id, name).AsDouble() / SquareFeet;
 
         private static IEnumerable<string> faceMaterials(Document doc, long id) =>
-            doc.GetElement(new ElementId(id)).get_Geometry(new Options()).OfType<Solid>().SelectMany(s => s.Faces.Cast<Face>())
-                .Select(f => doc.GetElement(f.MaterialElementId).Name).Distinct();
+            doc.GetElement(new ElementId(id)).get_Geometry(new Options()).SelectMany(g => g is GeometryInstance i ? i.GetInstanceGeometry() : new[] { g }.AsEnumerable())
+                .OfType<Solid>().SelectMany(s => s.Faces.Cast<Face>()).Select(f => doc.GetElement(f.MaterialElementId)?.Name).Distinct();
 
         [Fact]
         public void AddingAFloorEdgeToAWallStoresItUpdatesTheGrossAreaAndPickingItAgainRemovesIt()
@@ -57,6 +57,41 @@ namespace ValneZa.Tests
             Assert.Equal(0, m2(doc, 20, AddedArea));
             Assert.Equal(24, m2(doc, 20, "PHPP Gross Area"), 6);
             Assert.Equal(new[] { "Default Floor" }, faceMaterials(doc, 30));
+        }
+
+        [Fact]
+        public void PaintIsTakenOffAFaceWithoutMaterialAndOffTheElementWhenTheToolIsCancelled()
+        {
+            // the thermal bridge box's west face has no material of its own and faces like the west wall's exterior
+            var (doc, output) = TestFiles.Run(house(), "--pick", "20", "--answer", "Add", "--pick", "50:5", "Btn_AddSubtractFace");
+            Assert.Contains("Btn_AddSubtractFace: Succeeded", output);
+            Assert.StartsWith("50:5:SURFACE;(-1.000000000, 0.000000000, 0.000000000);", param(doc, 20, Added).AsString());
+            Assert.Equal(new string[] { null }, faceMaterials(doc, 50));
+
+            (doc, output) = TestFiles.Run(house(), "--pick", "20", "--answer", "Add", "--pick", "50:5", "--pick", "50:5", "Btn_AddSubtractFace");
+            Assert.Contains("Btn_AddSubtractFace: Succeeded", output);
+            Assert.False(param(doc, 20, Added).HasValue);
+            Assert.Equal(new string[] { null }, faceMaterials(doc, 50));
+
+            (doc, output) = TestFiles.Run(house(), "--pick", "20", "--answer", "Cancel", "Btn_AddSubtractFace");
+            Assert.Contains("Btn_AddSubtractFace: Cancelled", output);
+            Assert.Equal(new[] { "Default Wall" }, faceMaterials(doc, 20));
+        }
+
+        [Fact]
+        public void AFaceHeldTwiceInOneListIsTakenOnlyFromTheHigherIdAndItsOtherFacesAndTheOtherListStay()
+        {
+            // the floor edge added to walls 20 and 21, each with a roof edge of its own, and subtracted from the floor itself
+            const string roofEdge = "31:2:SURFACE;(0, 0, 0);1", otherRoofEdge = "31:3:SURFACE;(0, 0, 0);1";
+            JObject model = house((20, Added, FloorEdge + "|" + roofEdge), (21, Added, FloorEdge + "|" + otherRoofEdge), (30, Subtracted, FloorEdge));
+            var (doc, output) = TestFiles.Run(model, "--pick", "22", "--answer", "Add", "Btn_AddSubtractFace");
+            Assert.Contains("Btn_AddSubtractFace: Succeeded", output);
+            Assert.Equal(new[] { "30:4:SURFACE", "31:2:SURFACE" }, param(doc, 20, Added).AsString().Split('|').Select(id => id.Split(';')[0]));
+            Assert.StartsWith("31:3:SURFACE;", param(doc, 21, Added).AsString());
+            Assert.DoesNotContain("30:4", param(doc, 21, Added).AsString());
+            Assert.Equal(11 * 0.3, m2(doc, 21, AddedArea), 6); // the roof's 11 m x 0.3 m edge
+            Assert.Equal(FloorEdge, param(doc, 30, Subtracted).AsString());
+            Assert.Equal(2.4, m2(doc, 30, SubtractedArea), 6);
         }
 
         [Fact]
@@ -90,6 +125,14 @@ namespace ValneZa.Tests
             Assert.Equal(0, m2(doc, 21, AddedArea));
             Assert.StartsWith("30:4:SURFACE;", param(doc, 20, Added).AsString());
             Assert.Equal(2.4, m2(doc, 20, AddedArea), 6);
+
+            // held in the other list of the other element: the floor subtracts its own edge
+            (doc, output) = TestFiles.Run(house((30, Subtracted, FloorEdge), (30, SubtractedArea, 2.4)), "--pick", "20", "--answer", "Add", "--pick", "30:4", "--answer", "Yes", "Btn_AddSubtractFace");
+            Assert.Contains("This face is already associated with another element.", output);
+            Assert.Contains("Btn_AddSubtractFace: Succeeded", output);
+            Assert.False(param(doc, 30, Subtracted).HasValue);
+            Assert.Equal(0, m2(doc, 30, SubtractedArea));
+            Assert.StartsWith("30:4:SURFACE;", param(doc, 20, Added).AsString());
         }
 
         [Fact]

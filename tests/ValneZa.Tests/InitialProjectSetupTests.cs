@@ -90,6 +90,28 @@ namespace ValneZa.Tests
         }
 
         [Fact]
+        public void WithoutTheFamilyFileTheThermalBridgeFiltersAreLeftOutOfAViewThatGetsItsOtherFilters()
+        {
+            string family = Hdl_FilesIO.ThermalBridgeFamilyFile;
+            File.Move(family, family + ".away");
+            try
+            {
+                var (doc, output) = TestFiles.Run(BareHouse(TestFiles.CopyPhpp("10.4")), "Btn_InitialProjectSetup");
+                Assert.Contains("Could not load the Linear Thermal Bridge family into the project.", output);
+                Assert.Contains("Could not create all filter rules for the 'PHPP Thermal Bridges - Perimeter' view filter.", output);
+                Assert.DoesNotContain("Could not create a 3D View", output);
+                Assert.Contains("Btn_InitialProjectSetup: Succeeded", output);
+                View3D view = all<View3D>(doc).Single(v => v.Name == "PH Live Sync - Synched Elements");
+                Assert.Equal("PHPP EnerPHit Exemption, PHPP Comfort Exemption, PHPP Synced Doors with U Values, PHPP Synced Windows & Doors, "
+                    + "PHPP Synced Building Elements, PHPP Non-Synched Items", string.Join(", ", view.GetFilters().Select(id => doc.GetElement(id).Name)));
+            }
+            finally
+            {
+                File.Move(family + ".away", family);
+            }
+        }
+
+        [Fact]
         public void AnOutdatedParameterIsAskedAboutNoCancelsYesDeletesAndRecreatesIt()
         {
             JObject model = BareHouse(TestFiles.CopyPhpp("10.4"));

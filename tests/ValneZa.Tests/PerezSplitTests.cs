@@ -37,7 +37,8 @@ namespace ValneZa.Tests
             model["site"] = JObject.FromObject(new { latitude = lat, longitude = lon, timeZone = tz, projectNorth = 0 });
             string dates = Path.Combine(TestFiles.NewDir(), "dates.txt");
             var times = new[] { new DateTime(2023, 6, 21, 12, 0, 0), new DateTime(2023, 3, 1, 10, 0, 0) };
-            File.WriteAllLines(dates, times.Select(t => t.ToString("yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture)));
+            // a blank line between the dates is no date
+            File.WriteAllText(dates, string.Join("\n\n", times.Select(t => t.ToString("yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture))));
 
             string output = TestFiles.Run(model, "--open", dates, "Btn_PerezSplit").Output;
 

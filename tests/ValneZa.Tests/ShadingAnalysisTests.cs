@@ -26,11 +26,11 @@ namespace ValneZa.Tests
             return model;
         }
 
-        // Runs the analysis on the dates (a line each, as the add-in asks: 06/21/2023 13:00:00); returns the output and the dates' folder
+        // Runs the analysis on the dates (a line each, as the add-in asks: 06/21/2023 13:00:00, and a blank line); returns the output and the dates' folder
         private static (string Output, string Dir) analyse(JObject model, string select, params string[] args)
         {
             string dir = TestFiles.NewDir();
-            File.WriteAllLines(Path.Combine(dir, "dates.txt"), new[] { "06/21/2023 13:00:00", "06/21/2023 02:00:00" });
+            File.WriteAllLines(Path.Combine(dir, "dates.txt"), new[] { "06/21/2023 13:00:00", "", "06/21/2023 02:00:00" });
             return (TestFiles.Run(model, args.Concat(new[] { "--open", Path.Combine(dir, "dates.txt"), "--select", select, "Btn_DirectShadingAnalysis" }).ToArray()).Output, dir);
         }
 
@@ -57,6 +57,14 @@ namespace ValneZa.Tests
 
             (output, dir) = analyse(house(false), "40");
             Assert.Equal(0, fraction(dir, "13:00"));
+
+            // a time zone of a fractional hour: 13:00 at UTC+5:30 on its meridian (82.5 E) is shaded as 13:00 in London
+            var model = house(true);
+            model["site"]["longitude"] = 82.5;
+            model["site"]["timeZone"] = 5.5;
+            (output, dir) = analyse(model, "40");
+            Assert.Contains("Btn_DirectShadingAnalysis: Succeeded", output);
+            Assert.Equal(sunny, fraction(dir, "13:00"), 0.02);
         }
 
         [Fact]

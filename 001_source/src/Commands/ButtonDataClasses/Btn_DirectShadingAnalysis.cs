@@ -188,8 +188,8 @@ namespace ValneZa.Commands
             double TZ = sunshadset.TimeZone;
 
             //Custom converter for date and time
-            TimeSpan ts = new TimeSpan((int)TZ, 0, 0); //Revit time zone is in hours
-            string timeStampTZ = (TZ < 0 ? "-" : "+") + string.Format("{0:0.##}", Math.Abs(TZ)) + ":00 ";
+            TimeSpan ts = TimeSpan.FromHours(TZ); //Revit time zone is in hours
+            string timeStampTZ = (TZ < 0 ? "-" : "+") + ts.Duration().ToString(@"hh\:mm") + " ";
             TimeZoneInfo ti = TimeZoneInfo.CreateCustomTimeZone(
                 "ptz",
                 ts,
@@ -218,8 +218,8 @@ namespace ValneZa.Commands
             foreach (string tempVar in csvlines)
             {
                 DateTime parsedDate;
-                DateTime.TryParse(tempVar, out parsedDate);
-                internalTimesList.Add(DateTimeOffset.Parse(parsedDate.ToString() + timeStampTZ, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal));
+                if (DateTime.TryParse(tempVar, out parsedDate))
+                    internalTimesList.Add(DateTimeOffset.Parse(parsedDate.ToString() + timeStampTZ, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal));
             }
 
             // prepare the output file and path

@@ -190,30 +190,35 @@ namespace ValneZa.Commands
             addSubtractDialog.CommonButtons = TaskDialogCommonButtons.Cancel;
 
             var resultDialog = addSubtractDialog.Show();
-            switch (resultDialog)
+            try
             {
-                case TaskDialogResult.CommandLink1:
-                    addSubtractFaces(uiDoc, elem, lightBlueMaterialId, true, usedIds);
-                    break;
-                case TaskDialogResult.CommandLink2:
-                    addSubtractFaces(uiDoc, elem, lightBlueMaterialId, false, usedIds);
-                    break;
-                case TaskDialogResult.Cancel:
-                    return Result.Cancelled;
+                switch (resultDialog)
+                {
+                    case TaskDialogResult.CommandLink1:
+                        addSubtractFaces(uiDoc, elem, lightBlueMaterialId, true, usedIds);
+                        break;
+                    case TaskDialogResult.CommandLink2:
+                        addSubtractFaces(uiDoc, elem, lightBlueMaterialId, false, usedIds);
+                        break;
+                    case TaskDialogResult.Cancel:
+                        return Result.Cancelled;
+                }
             }
-
-            #endregion
-
-            #region Undo
-
-            using (var trans = new Transaction(doc))
+            finally
             {
-                trans.Start("Reinstate/Remove paint from first object.");
+                #region Undo
 
-                foreach (var undoAction in undoActions)
-                    undoAction();
+                using (var trans = new Transaction(doc))
+                {
+                    trans.Start("Reinstate/Remove paint from first object.");
 
-                trans.Commit();
+                    foreach (var undoAction in undoActions)
+                        undoAction();
+
+                    trans.Commit();
+                }
+
+                #endregion
             }
 
             #endregion
@@ -391,6 +396,7 @@ namespace ValneZa.Commands
                             {
                                 case TaskDialogResult.CommandLink1:
                                     removeFaceId(doc, usedIds[stable], stable, add);
+                                    removeFaceId(doc, usedIds[stable], stable, !add);
                                     usedIds.Remove(stable);
                                     break;
                                 case TaskDialogResult.CommandLink2:
@@ -413,7 +419,7 @@ namespace ValneZa.Commands
                             var faceArea = selectedFace.Area.ToString(CultureInfo.InvariantCulture);
                             var idWrapper = new IdWrapper(stable, nString, faceArea);
 
-                            var faceWrapper = new FaceWrapper(selectedFace, null);
+                            var faceWrapper = new FaceWrapper(selectedFace, () => doc.RemovePaint(selectedElement.Id, selectedFace));
 
                             var index = sFaces.IndexOf(faceWrapper);
                             if (index != -1)
@@ -456,6 +462,12 @@ namespace ValneZa.Commands
                 catch (Exception ex)
                 {
                     Log.Fatal(ex, "Selection failed.");
+                    using (var trans = new Transaction(doc))
+                    {
+                        trans.Start("Reinstate paint of selected faces.");
+                        faces.Values.SelectMany(x => x).ToList().ForEach(f => f.Action());
+                        trans.Commit();
+                    }
                     throw;
                 }
             }
@@ -544,7 +556,7 @@ namespace ValneZa.Commands
 
             var addSubtractIdsParam = el.GetParameters(addSubtractFaceIdsName).FirstOrDefault();
             var addSubtractAreasParam = el.GetParameters(addSubtractFaceAreasName).FirstOrDefault();
-            if (addSubtractIdsParam == null || addSubtractAreasParam == null)
+            if (addSubtractIdsParam == null || addSubtractAreasParam == null || string.IsNullOrWhiteSpace(addSubtractIdsParam.AsString()))
                 return;
 
             var rawStrings = addSubtractIdsParam.AsString().Split(new[] { "|" }, StringSplitOptions.None).ToList();
@@ -574,8 +586,6 @@ namespace ValneZa.Commands
         {
             var doc = e.Document;
 
-            var faceToElementIdMapping = new Dictionary<string, List<ElementId>>();
-            
             using (var t = new Transaction(doc))
             {
                 t.Start("Clean Duplicates");
@@ -589,6 +599,8 @@ namespace ValneZa.Commands
                 foreach (var tuple in poss)
                 {
                     tuple.Deconstruct(out var faceIdAdditionalParamName, out var faceAreaParamName);
+
+                    var faceToElementIdMapping = new Dictionary<string, List<ElementId>>();
 
                     var addSubtractIdsParam = e.GetParameters(faceIdAdditionalParamName).FirstOrDefault();
                     var addSubtractAreasParam = e.GetParameters(faceAreaParamName).FirstOrDefault();
@@ -636,20 +648,7 @@ namespace ValneZa.Commands
                         {
                             foreach (var elementId in kvp.Value.OrderBy(x => x.Value).Skip(1))
                             {
-                                var oldElement = doc.GetElement(elementId);
-
-                                var oldIds = oldElement.GetParameters(faceIdAdditionalParamName).FirstOrDefault();
-                                if (oldIds != null && oldIds.HasValue)
-                                {
-                                    oldIds.Set(string.Empty);
-                                }
-
-
-                                var oldAreas = oldElement.GetParameters(faceAreaParamName).FirstOrDefault();
-                                if (oldAreas != null && oldAreas.HasValue)
-                                {
-                                    oldAreas.Set(0d);
-                                }
+                                removeFaceId(doc, elementId, kvp.Key, tuple == poss[0]);
                             }
                             
                         }
@@ -752,7 +751,7 @@ namespace ValneZa.Commands
                         {
                             foreach (var newFaceId in newFaceIds)
                             {
-                                usedIds.Add(newFaceId.FaceId, buildingElement.Id);
+                                usedIds[newFaceId.FaceId] = buildingElement.Id;
                             }
                         }
                     }

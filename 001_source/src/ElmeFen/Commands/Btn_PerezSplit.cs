@@ -104,8 +104,8 @@ namespace ValneZa.Commands
 			List<DateTime> dateList = new List<DateTime>();
 			foreach (var date in dates)
 			{
-				DateTime.TryParse(date, out DateTime parsedDate);
-				dateList.Add(parsedDate);
+				if (DateTime.TryParse(date, out DateTime parsedDate))
+					dateList.Add(parsedDate);
 			}
 
 			foreach (var date in dateList)

@@ -418,6 +418,9 @@ namespace ValneZa.AppFunctions
 
             public void ApplyToView(View view)
             {
+                // a filter without rules (see GetFilter_TB) is left out of the view
+                if (Rules.Count == 0) return;
+
                 OverrideGraphicSettings gSettings = new OverrideGraphicSettings();
 
                 gSettings.SetHalftone(HalfTone);
