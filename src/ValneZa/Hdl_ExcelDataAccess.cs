@@ -6,8 +6,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using Microsoft.Office.Interop.Excel;
-using ValneZa.DataSync;
 using Range = Microsoft.Office.Interop.Excel.Range;
 
 namespace ValneZa;
@@ -58,7 +58,7 @@ public class ExcelDataAccess : IDisposable
 
     private void initializeInterop()
     {
-        interop_Application = (Application)Marshal2.GetActiveObject("Excel.Application");
+        interop_Application = (Application)Marshal.GetActiveObject("Excel.Application");
         if (interopCellBeingEdited(interop_Application))
             throw new ApplicationException(
                 "A cell in the excel file is currently being edited. Please, first finish editing the cell, then try again.")
