@@ -361,7 +361,7 @@ public class ExcelDataAccess : IDisposable
         if (string.IsNullOrEmpty(wsName)) return -1;
         int row = 0;
         ExcelWorksheet worksheet = Workbook.Worksheets[wsName];
-        for (int i = startRow; i < 1048576; i++)
+        for (int i = startRow; i < MaxRows; i++)
         {
             ExcelRange curCell = worksheet.Cells[i, colNum];
             if (curCell == null || curCell.Value == null || string.IsNullOrEmpty(curCell.Value.ToString()))

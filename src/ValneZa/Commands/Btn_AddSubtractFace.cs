@@ -71,7 +71,7 @@ namespace ValneZa.Commands
             #region Validate view
 
             var view = uiDoc.ActiveView;
-            if (view.Name == "PH Live Sync - Synched Elements" | view.Name == "PH Live Sync - Building Elements With Other Face Areas Associated" | view.Name == "PH Live Sync - Radiation Gains (Heating Period)" | view.Name == "PH Live Sync - Radiation Loads (Cooling Period)")
+            if (view.Name == Hdl_Views.SyncedElementsViewName | view.Name == Hdl_Views.FacesAddedOrSubtractedViewName | view.Name == Hdl_Views.RadiationGainsViewName | view.Name == Hdl_Views.RadiationLoadsViewName)
             {
                 var continueInView = Hdl_Notifications.AskUser("Would you like to change the view first?", $"The current view has view filters applied that will prevent face selections from being highlighted.{Environment.NewLine}{Environment.NewLine}It is recommended that you choose an alternative view.{Environment.NewLine}{Environment.NewLine}Continue anyway?", true);
 
@@ -124,8 +124,8 @@ namespace ValneZa.Commands
                 {
                     switch (x.Name)
                     {
-                        case "PHLS Light Blue": lightBlueMaterialId = x.Id; break;
-                        case "PHLS Dark Blue": darkBlueMaterialId = x.Id; break;
+                        case Hdl_Materials.PHLSLightBlueMaterialName: lightBlueMaterialId = x.Id; break;
+                        case Hdl_Materials.PHLSDarkBlueMaterialName: darkBlueMaterialId = x.Id; break;
                     }
                 });
 

@@ -99,7 +99,7 @@ public class Btn_InitialProjectSetup : AbstractButton, IButtonData
         }
 
         // Set ActiveView to New Synced Elements 3D View.
-        var syncedElements3DView = Hdl_Views.Get3DViewByName(doc, "PH Live Sync - Synched Elements");
+        var syncedElements3DView = Hdl_Views.Get3DViewByName(doc, Hdl_Views.SyncedElementsViewName);
         if (syncedElements3DView != null)
         {
             uidoc.ActiveView = syncedElements3DView;
@@ -230,15 +230,10 @@ public class Btn_InitialProjectSetup : AbstractButton, IButtonData
     {
         var viewNames = new List<string?>();
 
-        string syncedElements3DView = "PH Live Sync - Synched Elements";
-        string radiationGains3DView = "PH Live Sync - Radiation Gains (Heating Period)";
-        string radiationLoads3DView = "PH Live Sync - Radiation Loads (Cooling Period)";
-        string facesAdded3DView = "PH Live Sync - Building Elements With Other Face Areas Associated";
-        
-        viewNames.Add(createSyncedElements3DView(doc, syncedElements3DView));
-        viewNames.Add(createRadiationGains3DView(doc, radiationGains3DView));
-        viewNames.Add(createRadiationLoads3DView(doc, radiationLoads3DView));
-        viewNames.Add(createFacesAddedOrSubtracted3DView(doc, facesAdded3DView));
+        viewNames.Add(createSyncedElements3DView(doc, Hdl_Views.SyncedElementsViewName));
+        viewNames.Add(createRadiationGains3DView(doc, Hdl_Views.RadiationGainsViewName));
+        viewNames.Add(createRadiationLoads3DView(doc, Hdl_Views.RadiationLoadsViewName));
+        viewNames.Add(createFacesAddedOrSubtracted3DView(doc, Hdl_Views.FacesAddedOrSubtractedViewName));
 
         string createdViews = string.Join("\r\n\r\n", viewNames.Where(s => !string.IsNullOrEmpty(s)));
         if (createdViews.Length > 0)
@@ -387,11 +382,8 @@ public class Btn_InitialProjectSetup : AbstractButton, IButtonData
     {
         var materialNames = new List<string?>();
 
-        string lightMaterial = "PHLS Light Blue";
-        string DarkMaterial = "PHLS Dark Blue";
-
-        materialNames.Add(createPHLSLightBlueMaterial(doc, lightMaterial, new Color(34, 167, 240), new Color(34, 167, 241)));
-        materialNames.Add(createPHLSDarkBlueMaterial(doc, DarkMaterial, new Color(0, 103, 176), new Color(0, 103, 177)));
+        materialNames.Add(createPHLSLightBlueMaterial(doc, Hdl_Materials.PHLSLightBlueMaterialName, new Color(34, 167, 240), new Color(34, 167, 241)));
+        materialNames.Add(createPHLSDarkBlueMaterial(doc, Hdl_Materials.PHLSDarkBlueMaterialName, new Color(0, 103, 176), new Color(0, 103, 177)));
 
 
         string createdMaterials = string.Join("\r\n\r\n", materialNames.Where(s => !string.IsNullOrEmpty(s)));

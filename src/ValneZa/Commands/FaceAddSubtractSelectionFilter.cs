@@ -31,7 +31,7 @@ public class FaceAddSubtractSelectionFilter : ISelectionFilter
 
         var face = refElement.GetGeometryObjectFromReference(reference) as Face;
 
-        if (Element.Category.Id.Value == -2000035)
+        if (Element.Category.Id.Value == (long)BuiltInCategory.OST_Roofs)
         {
             if (face != null)
             {
