@@ -381,16 +381,16 @@ namespace ValneZa.Commands
 
                         if (usedIds.ContainsKey(stable))
                         {
-                            var item = new TaskDialog("Duplicate selection.")
+                            var duplicateDialog = new TaskDialog("Duplicate selection.")
                             {
                                 MainInstruction = "This face is already associated with another element. Would you like to associate it with this element instead, and remove it from being associated with the other element?",
                                 TitleAutoPrefix = false
                             };
-                            item.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "Yes");
-                            item.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, "No");
-                            item.CommonButtons = TaskDialogCommonButtons.Cancel;
+                            duplicateDialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "Yes");
+                            duplicateDialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, "No");
+                            duplicateDialog.CommonButtons = TaskDialogCommonButtons.Cancel;
 
-                            var duplicateFaceResult = item.Show();
+                            var duplicateFaceResult = duplicateDialog.Show();
 
                             switch (duplicateFaceResult)
                             {
@@ -411,21 +411,21 @@ namespace ValneZa.Commands
                         var selectedFace = selectedElement.GetGeometryObjectFromReference(selectedRef) as Face;
 
                         var elemExists = faces.ContainsKey(selectedElement.Id);
-                        var sFaces = elemExists ? faces[selectedElement.Id] : new List<FaceWrapper>();
+                        var selectedElementFaces = elemExists ? faces[selectedElement.Id] : new List<FaceWrapper>();
 
                         if (selectedFace != null)
                         {
-                            var nString = selectedFace.ComputeNormal(new UV(.5, .5)).ToString();
+                            var faceNormal = selectedFace.ComputeNormal(new UV(.5, .5)).ToString();
                             var faceArea = selectedFace.Area.ToString(CultureInfo.InvariantCulture);
-                            var idWrapper = new IdWrapper(stable, nString, faceArea);
+                            var idWrapper = new IdWrapper(stable, faceNormal, faceArea);
 
                             var faceWrapper = new FaceWrapper(selectedFace, () => doc.RemovePaint(selectedElement.Id, selectedFace));
 
-                            var index = sFaces.IndexOf(faceWrapper);
+                            var index = selectedElementFaces.IndexOf(faceWrapper);
                             if (index != -1)
                             {
-                                sFaces[index].Action();
-                                sFaces.RemoveAt(index);
+                                selectedElementFaces[index].Action();
+                                selectedElementFaces.RemoveAt(index);
                                 faceIds.Remove(idWrapper);
                             }
                             else
@@ -436,7 +436,7 @@ namespace ValneZa.Commands
                                     faceWrapper.Action = () => doc.Paint(selectedElement.Id, selectedFace, mId);
                                 }
 
-                                sFaces.Add(faceWrapper);
+                                selectedElementFaces.Add(faceWrapper);
                                 faceIds.Add(idWrapper);
                                 doc.Paint(selectedElement.Id, selectedFace, lightBlue);
                             }
@@ -444,11 +444,11 @@ namespace ValneZa.Commands
 
                         if (!elemExists)
                         {
-                            faces.Add(selectedElement.Id, sFaces);
+                            faces.Add(selectedElement.Id, selectedElementFaces);
                         }
                         else
                         {
-                            faces[selectedElement.Id] = sFaces;
+                            faces[selectedElement.Id] = selectedElementFaces;
                         }
 
                         trans.Commit();
@@ -590,13 +590,13 @@ namespace ValneZa.Commands
             {
                 t.Start("Clean Duplicates");
 
-                var poss = new List<Tuple<string, string>>();
-                poss.Add(new Tuple<string, string>("Face IDs for Areas to be Added",
+                var paramNamePairs = new List<Tuple<string, string>>();
+                paramNamePairs.Add(new Tuple<string, string>("Face IDs for Areas to be Added",
                     "PHPP Total Area of Additional Element Faces to be Added"));
-                poss.Add(new Tuple<string, string>("Face IDs for Areas to be Subtracted",
+                paramNamePairs.Add(new Tuple<string, string>("Face IDs for Areas to be Subtracted",
                     "PHPP Total Area of Additional Element Faces to be Subtracted"));
 
-                foreach (var tuple in poss)
+                foreach (var tuple in paramNamePairs)
                 {
                     tuple.Deconstruct(out var faceIdAdditionalParamName, out var faceAreaParamName);
 
@@ -648,7 +648,7 @@ namespace ValneZa.Commands
                         {
                             foreach (var elementId in kvp.Value.OrderBy(x => x.Value).Skip(1))
                             {
-                                removeFaceId(doc, elementId, kvp.Key, tuple == poss[0]);
+                                removeFaceId(doc, elementId, kvp.Key, tuple == paramNamePairs[0]);
                             }
                             
                         }
@@ -676,13 +676,13 @@ namespace ValneZa.Commands
             {
                 t.Start("Refresh Parameters.");
 
-                var poss = new List<Tuple<string, string>>();
-                poss.Add(new Tuple<string, string>("Face IDs for Areas to be Added",
+                var paramNamePairs = new List<Tuple<string, string>>();
+                paramNamePairs.Add(new Tuple<string, string>("Face IDs for Areas to be Added",
                     "PHPP Total Area of Additional Element Faces to be Added"));
-                poss.Add(new Tuple<string, string>("Face IDs for Areas to be Subtracted",
+                paramNamePairs.Add(new Tuple<string, string>("Face IDs for Areas to be Subtracted",
                     "PHPP Total Area of Additional Element Faces to be Subtracted"));
 
-                foreach (var tuple in poss)
+                foreach (var tuple in paramNamePairs)
                 {
                     tuple.Deconstruct(out var faceIdAdditionalParamName, out var faceAreaParamName);
 
@@ -765,10 +765,10 @@ namespace ValneZa.Commands
         {
             #region Get data sync file
 
-            var nString = Hdl_Parameters.GetAsString(doc.ProjectInformation, "PHPP Filename");
-            var phdatasync = PHDataSync.GetDataSyncInstance(Hdl_FilesIO.ParameterDataFile, nString);
+            var phppName = Hdl_Parameters.GetAsString(doc.ProjectInformation, "PHPP Filename");
+            var dataSync = PHDataSync.GetDataSyncInstance(Hdl_FilesIO.ParameterDataFile, phppName);
 
-            if (phdatasync == null)
+            if (dataSync == null)
                 return;
 
             #endregion
@@ -790,9 +790,9 @@ namespace ValneZa.Commands
 
             #region Populate parameter data for building assembly elements
 
-            var parametersToPush = phdatasync.Parameters.Where(param => param.PushesToPHPP || param.PopulatedInRevit).ToList();
+            var parametersToPush = dataSync.Parameters.Where(param => param.PushesToPHPP || param.PopulatedInRevit).ToList();
 
-            foreach (var e in Btn_PushToPHPP.getSurfaceElements(buildingAssemblyElements, phdatasync.PHPPVersion))
+            foreach (var e in Btn_PushToPHPP.getSurfaceElements(buildingAssemblyElements, dataSync.PHPPVersion))
             {
                 parametersToPush.ForEach(param => e.PopulateParameterEntries(param));
             }

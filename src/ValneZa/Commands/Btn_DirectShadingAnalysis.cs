@@ -72,8 +72,8 @@ namespace ValneZa.Commands
             AbstractButton button
             )
         {
-            frmShadingAnalysis formShA = new frmShadingAnalysis(); // Get their values and run the method
-            if (formShA.ShowDialog() == System.Windows.Forms.DialogResult.OK) return ExecuteWindowShadingAnalysis(uiDoc, app, button);
+            frmShadingAnalysis shadingForm = new frmShadingAnalysis(); // Get their values and run the method
+            if (shadingForm.ShowDialog() == System.Windows.Forms.DialogResult.OK) return ExecuteWindowShadingAnalysis(uiDoc, app, button);
             button.CommandCancelled = true;
 
             // Check if the command was cancelled and set appropriate result
@@ -99,7 +99,7 @@ namespace ValneZa.Commands
             public DateTime time { get; set; }
         }
 
-        public static Result SelectSurfacToAnalyse(
+        public static Result SelectSurfaceToAnalyse(
             UIDocument uiDoc, 
             Autodesk.Revit.ApplicationServices.Application app, 
             AbstractButton button
@@ -190,11 +190,6 @@ namespace ValneZa.Commands
             //Custom converter for date and time
             TimeSpan ts = TimeSpan.FromHours(TZ); //Revit time zone is in hours
             string timeStampTZ = (TZ < 0 ? "-" : "+") + ts.Duration().ToString(@"hh\:mm") + " ";
-            TimeZoneInfo ti = TimeZoneInfo.CreateCustomTimeZone(
-                "ptz",
-                ts,
-                "Revit project TZI",
-                "Revit project TZI");
 
             // ASK USER TO SELECT A CSV FILE THAT CONTAIN THE DATE AND TIME
             FileOpenDialog fo = new FileOpenDialog(" txt |*.txt");
@@ -215,10 +210,10 @@ namespace ValneZa.Commands
             // read the csv file and convert the values into usable date and time
             string[] csvlines = File.ReadAllLines(fp);
 
-            foreach (string tempVar in csvlines)
+            foreach (string csvLine in csvlines)
             {
                 DateTime parsedDate;
-                if (DateTime.TryParse(tempVar, out parsedDate))
+                if (DateTime.TryParse(csvLine, out parsedDate))
                     internalTimesList.Add(DateTimeOffset.Parse(parsedDate.ToString() + timeStampTZ, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal));
             }
 
@@ -328,12 +323,12 @@ namespace ValneZa.Commands
             if (Hdl_RvtDeprecation.IntFromElementId(windowElement.Category.Id) == ((int)BuiltInCategory.OST_Walls))
             {
                 // Code to avoid Curtain Grid
-                Autodesk.Revit.DB.Wall Windows = windowElement as Wall;
+                Autodesk.Revit.DB.Wall curtainWall = windowElement as Wall;
 
-                winGrid = Windows.CurtainGrid;
+                winGrid = curtainWall.CurtainGrid;
 
                 // Curtain Grid will be avoided = code to do with the shadow computation area
-                elemsToAvoidList.Add(Windows.Id);
+                elemsToAvoidList.Add(curtainWall.Id);
                 elemsToAvoidList.AddRange(winGrid.GetPanelIds());
                 elemsToAvoidList.AddRange(winGrid.GetVGridLineIds());
                 elemsToAvoidList.AddRange(winGrid.GetUGridLineIds());
@@ -361,9 +356,7 @@ namespace ValneZa.Commands
             }
 
             Dictionary<int,List<sun_shad>> shadFracsDict = new Dictionary<int, List<sun_shad>>();
-            List<List<(Face, Face, Hdl_ShadowComputations.Shadow_Configuration, Hdl_ShadowComputations.Computation_status)>> testOutVari = new List<List<(Face, Face, Hdl_ShadowComputations.Shadow_Configuration, Hdl_ShadowComputations.Computation_status)>>();
-            Transaction t = new Transaction(doc);
-            try
+            using (Transaction t = new Transaction(doc))
             {
             t.Start("Sun position update");
             shadFracsDict.Add(Hdl_RvtDeprecation.IntFromElementId(windowElement.Id), new List<sun_shad>());
@@ -408,7 +401,7 @@ namespace ValneZa.Commands
 
                     // Log the results
                     log.Add("Computation status for each glass face: ");
-                    foreach (var (f, shodFace, shadowConfiguration, status) in shadowResults)
+                    foreach (var (f, shadowingFace, shadowConfiguration, status) in shadowResults)
                     {
                         log.Add(" - Shadow configuration: " + shadowConfiguration);
                         log.Add(" - Shadow computation status: " + status);
@@ -419,13 +412,6 @@ namespace ValneZa.Commands
                 }
             }
             t.RollBack();
-            }
-            finally
-            {
-                if (t != null)
-                {
-                    t.Dispose();
-                }
             }
             log.Add("\n\nNumber of SFA values to output : " + shadFracsDict[Hdl_RvtDeprecation.IntFromElementId(windowElement.Id)].Count());
             using (Transaction transaction = new Transaction(doc))

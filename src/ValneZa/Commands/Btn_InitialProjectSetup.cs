@@ -62,7 +62,7 @@ public class Btn_InitialProjectSetup : AbstractButton, IButtonData
     {
         var doc = uidoc.Document;
 
-        var DataSync = new PHDataSync(Hdl_FilesIO.ParameterDataFile);
+        var dataSync = new PHDataSync(Hdl_FilesIO.ParameterDataFile);
 
         Dictionary<string, HashSet<string>> totalParamsWithCategories;
         List<string> newParams, failParams;
@@ -70,10 +70,10 @@ public class Btn_InitialProjectSetup : AbstractButton, IButtonData
         {
             t.Start("Initialize PH Live Sync");
 
-            deleteInvalidParameters(doc, DataSync, button);
+            deleteInvalidParameters(doc, dataSync, button);
             if (button?.CommandCancelled ?? false) return Result.Cancelled;
 
-            createParameters(doc, DataSync
+            createParameters(doc, dataSync
                             , out totalParamsWithCategories
                             , out newParams
                             , out failParams);
@@ -115,10 +115,10 @@ public class Btn_InitialProjectSetup : AbstractButton, IButtonData
     /// <summary>
     /// Deletes PHPP parameters whose name or type no longer match the parameter data file.
     /// </summary>
-    private static void deleteInvalidParameters(Document doc, PHDataSync DataSync, AbstractButton? button)
+    private static void deleteInvalidParameters(Document doc, PHDataSync dataSync, AbstractButton? button)
     {
         var parameters = new HashSet<(string Name, string ValueType, Guid Guid)>(); //New HashSet PER document
-        DataSync.Parameters.ForEach(p => parameters.Add((p.Name, p.ValueType, p.ParameterGuid)));
+        dataSync.Parameters.ForEach(p => parameters.Add((p.Name, p.ValueType, p.ParameterGuid)));
         parameters.RemoveWhere(p => p.Guid == Guid.Empty);
 
         int invalidCount = 0;
@@ -167,24 +167,24 @@ public class Btn_InitialProjectSetup : AbstractButton, IButtonData
     /// <summary>
     /// Create the PHPP Parameters in the project, based on the Shared Parameter&Revit’s set file.
     /// </summary>
-    private static void createParameters(Document doc, PHDataSync DataSync
+    private static void createParameters(Document doc, PHDataSync dataSync
             , out Dictionary<string, HashSet<string>> totalParamsWithCategories
             , out List<string> newParams
             , out List<string> failParams)
     {
         // Set Shared Parameter File. Once this is done it does not matter which PH/Revit parameters we are creating, as it will look at the same file.
         string originalSharedParameterFile = doc.Application.SharedParametersFilename;
-        string pathToSharedParameterFile = Hdl_FilesIO.GenerateTemporarySharedParamFile(DataSync.GetSharedParameterFileContent());
+        string pathToSharedParameterFile = Hdl_FilesIO.GenerateTemporarySharedParamFile(dataSync.GetSharedParameterFileContent());
         doc.Application.SharedParametersFilename = pathToSharedParameterFile;
 
         // Get total num of parameters and their categories before anything: this is to notify the user of CreateSuccess/Skip/Fail from the ones we Tried to create.
-        totalParamsWithCategories = DataSync.GetSharedParametersCategories(); //Returns Dictionary<string_name, HashSet<string>_categories>
+        totalParamsWithCategories = dataSync.GetSharedParametersCategories(); //Returns Dictionary<string_name, HashSet<string>_categories>
 
         // Set phpp Parameter definitions based on the new file.
-        Hdl_Parameters.SetDefinitionsFromSharedFile(doc, DataSync); //This is done because those files can have an older guid from prior file iterations.
+        Hdl_Parameters.SetDefinitionsFromSharedFile(doc, dataSync); //This is done because those files can have an older guid from prior file iterations.
 
         // Set paramtype based on previous values, if existing. I.e. instance based on determinator 0 (all instance).
-        var definitionsWithTypes = DataSync.GetParameterDefinitions().
+        var definitionsWithTypes = dataSync.GetParameterDefinitions().
                                             Where(e => e.Definition is not null).
                                             Select(e => ((Definition Definition, object paramGroup))(e.Definition, e.BuiltInParameterGroup));
 
@@ -409,7 +409,7 @@ public class Btn_InitialProjectSetup : AbstractButton, IButtonData
                 return null;
             }
 
-            var material = Hdl_Materials.CreateMaterial(doc, materialName, materialColor, patternColor);
+            Hdl_Materials.CreateMaterial(doc, materialName, materialColor, patternColor);
 
             return materialName;
         }
@@ -428,7 +428,7 @@ public class Btn_InitialProjectSetup : AbstractButton, IButtonData
                 return null;
             }
 
-            var material = Hdl_Materials.CreateMaterial(doc, materialName, materialColor, patternColor);
+            Hdl_Materials.CreateMaterial(doc, materialName, materialColor, patternColor);
 
             return materialName;
         }

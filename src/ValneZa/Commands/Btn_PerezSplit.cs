@@ -72,7 +72,7 @@ namespace ValneZa.Commands
 			double[] monthlyCanberraHorizontalRadiationData_MJm2 = new[] { 201d, 162, 149, 100, 67, 54, 61, 85, 115, 156, 180, 202 };
 			double[] monthlyHorizontalRadiationData = new double[monthlyCanberraHorizontalRadiationData_MJm2.Length];
 			monthlyHorizontalRadiationData = Array.ConvertAll(monthlyCanberraHorizontalRadiationData_MJm2, x => x * 3.6);
-			List<string> Results = new List<string>();
+			List<string> results = new List<string>();
 
 			//Create an open file dialog to get the target file containing dates to analyise
 			//Open the first file
@@ -86,9 +86,9 @@ namespace ValneZa.Commands
 				return Result.Failed;
 			}
 
-			Results.Add($"Diffuse Insolation & Direct Beam Insolation Results Log {DateTime.Now:yyyy-MM-dd HH:mm:ss}:\r\n");
-			Results.Add($"Path of text file used for dates and times of interest: {ModelPathUtils.ConvertModelPathToUserVisiblePath(mp)}" + "\r\n");
-			Results.Add($"Latitude used for analysis: {latitude}" + " \r\n" +
+			results.Add($"Diffuse Insolation & Direct Beam Insolation Results Log {DateTime.Now:yyyy-MM-dd HH:mm:ss}:\r\n");
+			results.Add($"Path of text file used for dates and times of interest: {ModelPathUtils.ConvertModelPathToUserVisiblePath(mp)}" + "\r\n");
+			results.Add($"Latitude used for analysis: {latitude}" + " \r\n" +
 							$"Longitude used for analysis: {longitude}" + " \r\n" +
 							$"Ground Reflectance used for analysis: {groundReflectance}" + " \r\n" +
 							$"Surface Slope used for analysis: {surfaceSlopeAngle}" + " \r\n" +
@@ -110,8 +110,6 @@ namespace ValneZa.Commands
 
 			foreach (var date in dateList)
 			{
-				DateTime _date = date;
-
 				//calculations
 				double decimalTime = ((date.Hour * 60d) + date.Minute) / 60d;
 				int nthDayOfYear = date.DayOfYear;
@@ -183,7 +181,7 @@ namespace ValneZa.Commands
 				var IbT_KJm2InsolationRelevantToShading = ConvertMJm2ToKWm2(IbT);
 				var IDTplusIGroundReflectanceT_KJm2IrradianceRelevantToShading = ConvertMJm2ToKWm2(IDTplusIGroundReflectanceT);
 
-				Results.Add($"Date: {_date}" + "\n" +
+				results.Add($"Date: {date}" + "\n" +
 				$"nth Day of Year: {nthDayOfYear}" + "\n" + "\n" +
 
 
@@ -254,7 +252,7 @@ namespace ValneZa.Commands
 			string logFileName = "Diffuse_Insolation_&_Direct_Beam_Insolation_Results.log";
 			string logFilePath = System.IO.Path.Combine(folderPath, logFileName);
 
-			File.WriteAllText(logFilePath, string.Join("\r\n", Results), System.Text.Encoding.UTF8);
+			File.WriteAllText(logFilePath, string.Join("\r\n", results), System.Text.Encoding.UTF8);
 
 			// Create a TaskDialog instance
 			TaskDialog taskDialog = new TaskDialog("Complete")

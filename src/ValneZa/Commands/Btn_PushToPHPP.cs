@@ -79,13 +79,13 @@ namespace ValneZa.Commands {
             if (!invokedFromSettingsFile) {
                 using (Transaction t = new Transaction(doc, "Auto-Miter PHPP Walls")) {
                     t.Start();
-                    var walls = autoMiterWalls(doc);
-                    if (walls == Result.Cancelled) {
+                    var miterResult = autoMiterWalls(doc);
+                    if (miterResult == Result.Cancelled) {
                         return Result.Cancelled;
-                    } else if (walls == Result.Succeeded) {
+                    } else if (miterResult == Result.Succeeded) {
                         t.Commit();
                     }
-                    else if (walls == Result.Failed) {
+                    else if (miterResult == Result.Failed) {
                         t.RollBack();
                     }
                 }
@@ -113,7 +113,7 @@ namespace ValneZa.Commands {
 
                 if (elements.Any()) {
                     // first get any addition/subtraction element face ids
-                    Btn_AddSubtractFace.RefreshFaceIds(elements.FirstOrDefault(x => x.Category.Id.Value == (long)BuiltInCategory.OST_Walls), out Dictionary<string, ElementId> fNames);
+                    Btn_AddSubtractFace.RefreshFaceIds(elements.FirstOrDefault(x => x.Category.Id.Value == (long)BuiltInCategory.OST_Walls), out _);
 
                 }
 
@@ -183,11 +183,11 @@ namespace ValneZa.Commands {
                 if (callingButton.CommandCancelled) { return Result.Cancelled; }
 
                 // write
-                int phppI = 0;
+                int updateCounter = 0;
                 Dictionary<string, int> worksheetAddedCounter = new Dictionary<string, int>();
                 foreach (var p in inputParams.Where(param => param.PushesToPHPP && param.IsValidInExcel).ToList()) {
                     dataSync.WriteColumnData(p.Entries);
-                    phppI++;
+                    updateCounter++;
                     progressForm.Increment();
                     if (callingButton.CommandCancelled) { return Result.Cancelled; }
                 }
@@ -220,9 +220,9 @@ namespace ValneZa.Commands {
                                 var entries = p.Entries.GroupBy(x => x.RevitElementId);
                                 foreach (var group in entries) {
                                     // find additional element faces
-                                    var addlVal = doc.GetElement(new ElementId((long)group.Key)).GetParameters("PHPP Total Area of Additional Element Faces to be Added")
+                                    var addedAreaParam = doc.GetElement(new ElementId((long)group.Key)).GetParameters("PHPP Total Area of Additional Element Faces to be Added")
                                                                                         .FirstOrDefault();
-                                    if (addlVal != null && addlVal.HasValue) {
+                                    if (addedAreaParam != null && addedAreaParam.HasValue) {
                                         var entry = group.First();
                                         entry.RevitValue = group.Where(x => (double)x.RevitValue > 0).Sum(x => (double)x.RevitValue);
                                         Hdl_Parameters.SetParamValue(new List<PHParameterEntry> { entry }, doc, true, out _);
@@ -244,7 +244,7 @@ namespace ValneZa.Commands {
                 notifyAboutRowsAdded(worksheetAddedCounter);
                 Hdl_Notifications.ShowWarnings(inputParams);
                 var reportString = new StringBuilder();
-                notifyAboutSuccessOrFailure(phppI, activeElementsToSync.Count, reportString);
+                notifyAboutSuccessOrFailure(updateCounter, activeElementsToSync.Count, reportString);
 
 
                 if (!invokedFromSettingsFile) {
@@ -256,8 +256,8 @@ namespace ValneZa.Commands {
         #endregion
 
         #region Custom Private Methods
-        private static void showReadonlyError(string pHPPFileName) {
-            Hdl_Notifications.ShowError($"The file '{pHPPFileName}' is set as Read-Only.\r\nPlease change the file properties and try again.", true);
+        private static void showReadonlyError(string phppFileName) {
+            Hdl_Notifications.ShowError($"The file '{phppFileName}' is set as Read-Only.\r\nPlease change the file properties and try again.", true);
         }
 
         private static bool askAboutUnsyncedThermalBridges(List<ElementId> tBridgesNotSyncing) {

@@ -41,21 +41,20 @@ namespace ValneZa.Commands
         {
             UIApplication uiApp = commandData.Application;
             UIDocument uiDoc = uiApp.ActiveUIDocument;
-            Autodesk.Revit.ApplicationServices.Application app = uiApp.Application;
 
             // Check if filename is already set
-            String psnFilePath = Hdl_Parameters.GetAsString(uiDoc.Document.ProjectInformation, "PHPP Filename");
-            if (String.IsNullOrEmpty(psnFilePath))
+            String phppFilePath = Hdl_Parameters.GetAsString(uiDoc.Document.ProjectInformation, "PHPP Filename");
+            if (String.IsNullOrEmpty(phppFilePath))
             {
                 Hdl_Notifications.ShowError("No PHPP file has been set for this model.");
                 return Result.Failed;
             }
 
             // Backup file path
-            string psnBakFilePath = psnFilePath + ".bak";
+            string phppBackupFilePath = phppFilePath + ".bak";
 
             // Check if backup file exists
-            if (!File.Exists(psnBakFilePath))
+            if (!File.Exists(phppBackupFilePath))
             {
                 Hdl_Notifications.ShowError("No backup exists for the PHPP file.");
                 return Result.Failed;
@@ -67,7 +66,7 @@ namespace ValneZa.Commands
                 true))
             {
                 // Launch restore
-                if (Hdl_FilesIO.RestoreBackup(psnBakFilePath))
+                if (Hdl_FilesIO.RestoreBackup(phppBackupFilePath))
                 {
                     return Result.Succeeded;
                 }

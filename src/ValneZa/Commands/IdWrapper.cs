@@ -5,14 +5,14 @@ namespace ValneZa.Commands;
 
 public class IdWrapper
 {
-    public IdWrapper(string s)
+    public IdWrapper(string joinedString)
     {
-        var l = s.Split(new[] { ";" }, StringSplitOptions.None);
-        FaceId = l[0];
+        var parts = joinedString.Split(new[] { ";" }, StringSplitOptions.None);
+        FaceId = parts[0];
 
-        if (l.Length > 1) FaceNormal = l[1];
+        if (parts.Length > 1) FaceNormal = parts[1];
 
-        if (l.Length > 2) FaceArea = l[2];
+        if (parts.Length > 2) FaceArea = parts[2];
     }
 
     public IdWrapper(string id, string normal, string area)
