@@ -88,11 +88,11 @@ namespace ValneZa
             {
                 if(Sheet == "Windows" || Sheet == "Shading")
                 {
-                    if(element is PH_Door && ((PH_Door)element).UValue > 0) continue;
+                    if(element is PH_Door door && door.UValue > 0) continue;
                 }
-                if (element is Abs_SurfaceElement)
+                if (element is Abs_SurfaceElement surfaceElement)
                 {
-                    foreach (PH_Face face in ((Abs_SurfaceElement)element).Faces)
+                    foreach (PH_Face face in surfaceElement.Faces)
                     {
                         int index = IndexedEntries.Count + 1;
                         if (!IndexedEntries.ContainsKey(face.Key)) IndexedEntries.Add(face.Key, index);
@@ -174,15 +174,13 @@ namespace ValneZa
             if (!IsValid) return;
             if (string.IsNullOrEmpty(_startRowExpression) || string.IsNullOrEmpty(_endRowExpression)) return;
 
-            int startRow, endRow;
-
-            int? _startRow = findRowFromExpression(_startRowExpression, dataSync);
-            if (_startRow != null) { startRow = (int)_startRow; RowStart = startRow; }
+            int? startRow = findRowFromExpression(_startRowExpression, dataSync);
+            if (startRow != null) { RowStart = startRow.Value; }
             else Log.Error("Could not determine the start row of the {ZoneName} zone from the expression '{Expression}'", 
                 Name, _startRowExpression);
 
-            int? _endRow = findRowFromExpression(_endRowExpression, dataSync);
-            if (_endRow != null) { endRow = (int)_endRow; RowEnd = endRow; }
+            int? endRow = findRowFromExpression(_endRowExpression, dataSync);
+            if (endRow != null) { RowEnd = endRow.Value; }
             else Log.Error("Could not determine the end row of the {ZoneName} zone from the expression '{Expression}'", 
                 Name, _endRowExpression);
         }

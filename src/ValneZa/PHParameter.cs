@@ -78,16 +78,16 @@ public class PHParameter
     }
 
     /// <summary> Creates an instance of PHParameter from every parameter row in the parameter file </summary>
-    public static List<PHParameter> GetParameters(PHDataSync dataSync, string PHPP_Version, bool easyPH)
+    public static List<PHParameter> GetParameters(PHDataSync dataSync, string phppVersion, bool easyPH)
     {
         List<PHParameter> output = new List<PHParameter>();
         Dictionary<string, int> headers = dataSync.ParameterFile.IndexColumnHeaders(_sheetName);
 
         var parameterFile = dataSync.ParameterFile;
-        int sheetCol = headers[PHPP_Version + "|Sheet"];
-        int colCol = headers[PHPP_Version + "|Column"];
-        int rowCol = headers[PHPP_Version + "|Row"];
-        int formatCol = headers[PHPP_Version + "|Formatting"];
+        int sheetCol = headers[phppVersion + "|Sheet"];
+        int colCol = headers[phppVersion + "|Column"];
+        int rowCol = headers[phppVersion + "|Row"];
+        int formatCol = headers[phppVersion + "|Formatting"];
         for (int i = 2; i < parameterFile.MaxRows; i++)
         {
             string name = parameterFile.GetCellData(_sheetName, headers["Name"], i);
@@ -119,8 +119,8 @@ public class PHParameter
             var displayUnit = "";
             bool inUse = true;
             bool sumMultisurfaceValues = false;
-            bool ze = false; //ze=treatZeroAsEmpty
-            bool ie = false; //ie=ignoreEmptyValue
+            bool zeroIsEmpty = false;
+            bool ignoreEmpty = false;
             bool convertToPercentage = false;
             foreach (string arg in arguments)
             {
@@ -138,10 +138,10 @@ public class PHParameter
                         sumMultisurfaceValues = Hdl_Conversions.StringToBool(splitArg[1]);
                         break;
                     case "ze":
-                        ze = Hdl_Conversions.StringToBool(splitArg[1]);
+                        zeroIsEmpty = Hdl_Conversions.StringToBool(splitArg[1]);
                         break;
                     case "ie":
-                        ie = Hdl_Conversions.StringToBool(splitArg[1]);
+                        ignoreEmpty = Hdl_Conversions.StringToBool(splitArg[1]);
                         break;
                     case "cp":
                         convertToPercentage = Hdl_Conversions.StringToBool(splitArg[1]);
@@ -158,12 +158,12 @@ public class PHParameter
                 //parameters not in use are not exported
                 if (inUse)
                 {
-                    int GivenRow = int.MinValue;
+                    int explicitRow = int.MinValue;
                     if (inputZone == "Explicit Cell" && !string.IsNullOrEmpty(givenRow))
-                        GivenRow = Hdl_Conversions.StringToInt(givenRow);
+                        explicitRow = Hdl_Conversions.StringToInt(givenRow);
                     givenSheet = dataSync.PHPPLanguage.Translate(givenSheet, false);
                     
-                    PHParameter input = new PHParameter(dataSync, categories, givenSheet, GivenRow, inputZone, givenFormat)
+                    PHParameter input = new PHParameter(dataSync, categories, givenSheet, explicitRow, inputZone, givenFormat)
                     {
                         Name = name,
                         ParameterGuid = parameterGuid,
@@ -174,8 +174,8 @@ public class PHParameter
                         DisplayUnit = displayUnit,
                         InUse = inUse,
                         SumMultisurfaceValues = sumMultisurfaceValues,
-                        ZeroIsEmptyValue = ze,
-                        IgnoreEmptyValue = ie,
+                        ZeroIsEmptyValue = zeroIsEmpty,
+                        IgnoreEmptyValue = ignoreEmpty,
                         ConvertToPercentage = convertToPercentage,
                         ExcelColumnLetter = givenCol,
                         ExcelColumnNumber = Hdl_Conversions.LetterToColumnNumber(givenCol),
@@ -198,18 +198,14 @@ public class PHParameter
     {
         if (key == null) throw new ArgumentNullException(nameof(key));
         // value is from Revit
-        PHParameterEntry entry;
-            entry = new PHParameterEntry(this, id, key, value);
-        return AddEntry(entry);
+        return AddEntry(new PHParameterEntry(this, id, key, value));
     }
 
     /// <summary> Adds an entry from a value stored in Revit </summary>
     public PHParameterEntry AddEntry(double value, int id, string key)
     {
         if (key == null) throw new ArgumentNullException(nameof(key));
-        PHParameterEntry entry;
-            entry = new PHParameterEntry(this, id, key, value);
-        return AddEntry(entry);
+        return AddEntry(new PHParameterEntry(this, id, key, value));
     }
 
     /// <summary> Adds an entry from a value stored in Revit or a text value gathered from Excel </summary>

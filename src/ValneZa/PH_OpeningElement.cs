@@ -199,8 +199,8 @@ namespace ValneZa
     {
       var smallestDistance = double.PositiveInfinity;
       PH_Face closestFace = null;
-      var instance = RevitElement.Location as LocationPoint;
-      var openingCenter = instance.Point;
+      var location = RevitElement.Location as LocationPoint;
+      var openingCenter = location.Point;
 
       foreach (var face in faces)
       {

@@ -24,15 +24,11 @@ namespace ValneZa
         {
             _syncElements = syncElements;
 
-            _doorsWithUValues = _syncElements.Where(elem => (elem is PH_Door) && (elem as PH_Door).UValue > 0)
-                .Cast<PH_Door>().ToList();
+            _doorsWithUValues = _syncElements.OfType<PH_Door>().Where(door => door.UValue > 0).ToList();
 
-            _doorsWithAbsorptivity = _syncElements
-                .Where(elem => (elem is PH_Door) && (elem as PH_Door).ExtAbsorptivity > 0).Cast<PH_Door>()
-                .ToList();
+            _doorsWithAbsorptivity = _syncElements.OfType<PH_Door>().Where(door => door.ExtAbsorptivity > 0).ToList();
 
-            _doorsWithEmissivity = _syncElements.Where(elem => (elem is PH_Door) && (elem as PH_Door).ExtEmissivity > 0)
-                .Cast<PH_Door>().ToList();
+            _doorsWithEmissivity = _syncElements.OfType<PH_Door>().Where(door => door.ExtEmissivity > 0).ToList();
         }
 
         protected override bool isValidRevitElement(Element element)
@@ -90,16 +86,16 @@ namespace ValneZa
             var collector = new FilteredElementCollector(RevitElement.Document).OfCategory(category)
                 .WhereElementIsNotElementType();
 
-            double key = 0;
+            double footprintArea = 0;
             PHParameterEntry entry;
             foreach (var item in collector)
             {
                 var area = item as SpatialElement;
-                if (area.Name.ToUpper().Contains("PROJECTED BUILDING FOOTPRINT")) key += area.Area;
+                if (area.Name.ToUpper().Contains("PROJECTED BUILDING FOOTPRINT")) footprintArea += area.Area;
             }
 
-            if (key > 0)
-                entry = new PHParameterEntry(parameter, this.RevitElementId, this.Key, key);
+            if (footprintArea > 0)
+                entry = new PHParameterEntry(parameter, this.RevitElementId, this.Key, footprintArea);
             else
             {
                 Hdl_Notifications.ShowWarning(
@@ -116,7 +112,7 @@ namespace ValneZa
             var collector = new FilteredElementCollector(RevitElement.Document).OfCategory(category)
                 .WhereElementIsNotElementType();
 
-            double key = 0;
+            double treatedFloorArea = 0;
             PHParameterEntry entry;
 
             foreach (Element item in collector)
@@ -124,11 +120,11 @@ namespace ValneZa
                 double treatedFactor = Convert.ToDouble(Hdl_Parameters.GetAsInteger(item, "PHPP TFA%")) / 100;
                 double roomArea = Hdl_Parameters.GetAsDouble(item, "Area");
 
-                key += roomArea * treatedFactor;
+                treatedFloorArea += roomArea * treatedFactor;
             }
 
-            if (key > 0)
-                entry = new PHParameterEntry(parameter, this.RevitElementId, this.Key, key);
+            if (treatedFloorArea > 0)
+                entry = new PHParameterEntry(parameter, this.RevitElementId, this.Key, treatedFloorArea);
             else
             {
                 Hdl_Notifications.ShowWarning(
@@ -141,13 +137,13 @@ namespace ValneZa
 
         private List<PHParameterEntry> getDoorCount(PHParameter parameter)
         {
-            int key = 1;
+            int doorCount = 1;
             int numOfDoors = _doorsWithUValues.Count;
             string absTip = "";
             if (!PHPPVersion.StartsWith("9")) absTip = "The average Exterior Absorptivity and Emissivity values have also been used.\r\n\r\n";
 
             if (_doorsWithUValues.Count == 0)
-                key = 0;
+                doorCount = 0;
             else if (_doorsWithUValues.Count > 1)
             {
                 string doorNumbers = "";
@@ -168,42 +164,42 @@ namespace ValneZa
                                        "For reference, the ID numbers of the doors are:" + doorNumbers);
             }
 
-            var entry = new PHParameterEntry(parameter, this.RevitElementId, this.Key, key);
+            var entry = new PHParameterEntry(parameter, this.RevitElementId, this.Key, doorCount);
             return new List<PHParameterEntry> { parameter.AddEntry(entry) };
         }
 
         private List<PHParameterEntry> getDoorArea(PHParameter parameter)
         {
-            double key = _doorsWithUValues.Sum(x => x.Area);
-            var entry = new PHParameterEntry(parameter, this.RevitElementId, this.Key, key);
+            double doorArea = _doorsWithUValues.Sum(x => x.Area);
+            var entry = new PHParameterEntry(parameter, this.RevitElementId, this.Key, doorArea);
             return new List<PHParameterEntry> { parameter.AddEntry(entry) };
         }
 
         private List<PHParameterEntry> getDoorsConservativeValue(PHParameter parameter)
         {
-            double key = 0;
+            double averageValue = 0;
             if (parameter.Name.Contains("U Value") && _doorsWithUValues.Count > 0)
-                key = _doorsWithUValues.Average(x => x.UValue);
+                averageValue = _doorsWithUValues.Average(x => x.UValue);
             else if (parameter.Name.Contains("absorptivity") && _doorsWithAbsorptivity.Any(dr => dr.UValue > 0))
-                key = _doorsWithAbsorptivity.Where(dr => dr.UValue > 0).Average(x => x.ExtAbsorptivity);
+                averageValue = _doorsWithAbsorptivity.Where(dr => dr.UValue > 0).Average(x => x.ExtAbsorptivity);
             else if (parameter.Name.Contains("emissivity") && _doorsWithEmissivity.Any(dr => dr.UValue > 0))
-                key = _doorsWithEmissivity.Where(dr => dr.UValue > 0).Average(x => x.ExtEmissivity);
+                averageValue = _doorsWithEmissivity.Where(dr => dr.UValue > 0).Average(x => x.ExtEmissivity);
 
-            var entry = new PHParameterEntry(parameter, this.RevitElementId, this.Key, key);
+            var entry = new PHParameterEntry(parameter, this.RevitElementId, this.Key, averageValue);
             return new List<PHParameterEntry> { parameter.AddEntry(entry) };
         }
 
         private List<PHParameterEntry> getLatOrLong(PHParameter parameter, bool getLatitude)
         {
             const double toRad = Math.PI / 180d;
-            double key;
+            double degrees;
 
             if (getLatitude)
-                key = RevitElement.Document.SiteLocation.Latitude / toRad;
+                degrees = RevitElement.Document.SiteLocation.Latitude / toRad;
             else
-                key = RevitElement.Document.SiteLocation.Longitude / toRad;
+                degrees = RevitElement.Document.SiteLocation.Longitude / toRad;
 
-            var entry = new PHParameterEntry(parameter, this.RevitElementId, this.Key, key);
+            var entry = new PHParameterEntry(parameter, this.RevitElementId, this.Key, degrees);
             return new List<PHParameterEntry> { parameter.AddEntry(entry) };
         }
     }

@@ -69,47 +69,47 @@ namespace ValneZa
 
         private List<PHParameterEntry> getNameEntry(PHParameter parameter)
         {
-            var key = this.getUserDefinedDescription();
-            if (string.IsNullOrEmpty(key))
-                key = this.Key;
+            var name = this.getUserDefinedDescription();
+            if (string.IsNullOrEmpty(name))
+                name = this.Key;
 
-            return new List<PHParameterEntry> { parameter.AddEntry(key, this.RevitElementId,this.Key,false) };
+            return new List<PHParameterEntry> { parameter.AddEntry(name, this.RevitElementId,this.Key,false) };
         }
 
         private List<PHParameterEntry> getLevel(PHParameter parameter)
         {
             var levelEntries = new List<PHParameterEntry>();
             
-            var key = Hdl_Parameters.GetAsValueString(RevitElement, "Level");
-            var associatedArea = "";
-            if (key != null)
-                associatedArea = key;
+            var levelName = Hdl_Parameters.GetAsValueString(RevitElement, "Level");
+            var excelLevelName = "";
+            if (levelName != null)
+                excelLevelName = levelName;
 
-            var entry = new PHParameterEntry(parameter,RevitElementId, this.Key, key, associatedArea);
+            var entry = new PHParameterEntry(parameter,RevitElementId, this.Key, levelName, excelLevelName);
             levelEntries.Add(parameter.AddEntry(entry));
             return levelEntries;
         }
 
         private List<PHParameterEntry> getClearHeightFactor(PHParameter parameter)
         {
-            var levelEntries = new List<PHParameterEntry>();
-            var factorKey = Hdl_Parameters.GetAsValueString(RevitElement, "PHPP Clear Height Factor") == null ? 100 : Hdl_Parameters.GetAsInteger(RevitElement, "PHPP Clear Height Factor");
-            var realFactor = Convert.ToDouble(factorKey) / 100;
-            string key = realFactor.ToString();
-            var entry = new PHParameterEntry(parameter, this.RevitElementId, this.Key, factorKey, key);
-            levelEntries.Add(parameter.AddEntry(entry));
-            return levelEntries;
+            var entries = new List<PHParameterEntry>();
+            var factorPercent = Hdl_Parameters.GetAsValueString(RevitElement, "PHPP Clear Height Factor") == null ? 100 : Hdl_Parameters.GetAsInteger(RevitElement, "PHPP Clear Height Factor");
+            var realFactor = Convert.ToDouble(factorPercent) / 100;
+            string factorText = realFactor.ToString();
+            var entry = new PHParameterEntry(parameter, this.RevitElementId, this.Key, factorPercent, factorText);
+            entries.Add(parameter.AddEntry(entry));
+            return entries;
         }
 
         private List<PHParameterEntry> getVn50Factor(PHParameter parameter)
         {
-            var levelEntries = new List<PHParameterEntry>();
-            var factorKey = Hdl_Parameters.GetAsValueString(RevitElement, "PHPP Vn50 Factor") == null ? 100 : Hdl_Parameters.GetAsInteger(RevitElement, "PHPP Vn50 Factor");
-            var realFactor = Convert.ToDouble(factorKey) / 100;
-            string key = realFactor.ToString();
-            var entry = new PHParameterEntry(parameter, this.RevitElementId, this.Key, factorKey, key);
-            levelEntries.Add(parameter.AddEntry(entry));
-            return levelEntries;
+            var entries = new List<PHParameterEntry>();
+            var factorPercent = Hdl_Parameters.GetAsValueString(RevitElement, "PHPP Vn50 Factor") == null ? 100 : Hdl_Parameters.GetAsInteger(RevitElement, "PHPP Vn50 Factor");
+            var realFactor = Convert.ToDouble(factorPercent) / 100;
+            string factorText = realFactor.ToString();
+            var entry = new PHParameterEntry(parameter, this.RevitElementId, this.Key, factorPercent, factorText);
+            entries.Add(parameter.AddEntry(entry));
+            return entries;
         }
     }
 }

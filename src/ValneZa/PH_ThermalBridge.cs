@@ -64,28 +64,28 @@ namespace ValneZa
 
         private List<PHParameterEntry> getDescriptionEntry(PHParameter parameter)
         {
-            var key = Hdl_Parameters.GetAsString(RevitElement, "PHPP Thermal bridge - denomination");
-            if (string.IsNullOrEmpty(key))
-                key = string.Format("{0} {1}", AppFunctions.Hdl_Elements.GetTypeName(RevitElement), RevitElementId);
-            if (string.IsNullOrEmpty(key))
-                key = this.getDefaultDescription();
-            return new List<PHParameterEntry> { parameter.AddEntry(key, this.RevitElementId, this.Key,false) };
+            var description = Hdl_Parameters.GetAsString(RevitElement, "PHPP Thermal bridge - denomination");
+            if (string.IsNullOrEmpty(description))
+                description = string.Format("{0} {1}", AppFunctions.Hdl_Elements.GetTypeName(RevitElement), RevitElementId);
+            if (string.IsNullOrEmpty(description))
+                description = this.getDefaultDescription();
+            return new List<PHParameterEntry> { parameter.AddEntry(description, this.RevitElementId, this.Key,false) };
         }
 
         private List<PHParameterEntry> getGroupNumber(PHParameter parameter)
         {
             var entries = new List<PHParameterEntry>();
-            int key = Hdl_Parameters.GetAsInteger(RevitElement, parameter.Name);
-            if (key < 1)
-                key = _defaultGroupNumber;
+            int groupNumber = Hdl_Parameters.GetAsInteger(RevitElement, parameter.Name);
+            if (groupNumber < 1)
+                groupNumber = _defaultGroupNumber;
 
-            string val;
+            string checkFormula;
             if (PHPPVersion.StartsWith("9"))
-                val = key.ToString();
+                checkFormula = groupNumber.ToString();
             else
-                val = string.Format("=IF(ISERROR({0}&\"-\"&INDEX($M$8:$M$27,MATCH({1},$N$8:$N$27,0))),\"\", {2}&\"-\"&INDEX($M$8:$M$27,MATCH({3},$N$8:$N$27,0)))", key, key, key, key);
+                checkFormula = string.Format("=IF(ISERROR({0}&\"-\"&INDEX($M$8:$M$27,MATCH({1},$N$8:$N$27,0))),\"\", {2}&\"-\"&INDEX($M$8:$M$27,MATCH({3},$N$8:$N$27,0)))", groupNumber, groupNumber, groupNumber, groupNumber);
 
-            var entry = new PHParameterEntry(parameter, this.RevitElementId, this.Key, key, val);
+            var entry = new PHParameterEntry(parameter, this.RevitElementId, this.Key, groupNumber, checkFormula);
             entries.Add(parameter.AddEntry(entry));
             return entries;
         }

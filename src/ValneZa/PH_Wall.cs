@@ -27,15 +27,15 @@ namespace ValneZa
 
         protected override void setFaces()
         {
-            int prefixNumber = 1;
+            int faceNumber = 1;
             var doc = RevitElement.Document;
-            var cParam = RevitElement.GetParameters("Face IDs for Areas to be Subtracted").FirstOrDefault();
+            var subtractedFaceIdsParam = RevitElement.GetParameters("Face IDs for Areas to be Subtracted").FirstOrDefault();
 
             var shellFacesToBeSubtracted = new HashSet<Face>();
 
-            if ((cParam != null) && !string.IsNullOrWhiteSpace(cParam.AsString()))
+            if ((subtractedFaceIdsParam != null) && !string.IsNullOrWhiteSpace(subtractedFaceIdsParam.AsString()))
             {
-                var stableFaceRepresentations = cParam.AsString().Split(new[] { "|" }, StringSplitOptions.None).ToList().Select(x => new IdWrapper(x)).ToList();
+                var stableFaceRepresentations = subtractedFaceIdsParam.AsString().Split(new[] { "|" }, StringSplitOptions.None).ToList().Select(x => new IdWrapper(x)).ToList();
                 foreach (var stableFaceRepresentation in stableFaceRepresentations)
                 {
                     Reference reference;
@@ -64,18 +64,18 @@ namespace ValneZa
                     {
                         if (!shellFacesToBeSubtracted.Contains(face))
                         {
-                            Faces.Add(new PH_Face(face as PlanarFace, prefixNumber, this));
-                            prefixNumber++;
+                            Faces.Add(new PH_Face(face as PlanarFace, faceNumber, this));
+                            faceNumber++;
                         }
                     }
                 }
             }
 
-            var dParam = RevitElement.GetParameters("Face IDs for Areas to be Added").FirstOrDefault();
+            var addedFaceIdsParam = RevitElement.GetParameters("Face IDs for Areas to be Added").FirstOrDefault();
 
-            if ((dParam != null) && !string.IsNullOrWhiteSpace(dParam.AsString()))
+            if ((addedFaceIdsParam != null) && !string.IsNullOrWhiteSpace(addedFaceIdsParam.AsString()))
             {
-                var stableFaceRepresentations = dParam.AsString().Split(new[] { "|" }, StringSplitOptions.None).ToList().Select(x => new IdWrapper(x)).ToList();
+                var stableFaceRepresentations = addedFaceIdsParam.AsString().Split(new[] { "|" }, StringSplitOptions.None).ToList().Select(x => new IdWrapper(x)).ToList();
                 foreach (var stableFaceRepresentation in stableFaceRepresentations)
                 {
                     Reference reference;
@@ -87,11 +87,11 @@ namespace ValneZa
                     {
                         continue; //modified and unmodified families will mismatch so we can ignore it
                     }
-                    var wallFace = (doc.GetElement(reference.ElementId).GetGeometryObjectFromReference(reference) as Face) as PlanarFace;
+                    var wallFace = doc.GetElement(reference.ElementId).GetGeometryObjectFromReference(reference) as PlanarFace;
                      if (wallFace != null)
                     {
-                        Faces.Add(new PH_Face(wallFace, prefixNumber, this));
-                        prefixNumber++;
+                        Faces.Add(new PH_Face(wallFace, faceNumber, this));
+                        faceNumber++;
                     }
                 }
             }
@@ -100,11 +100,11 @@ namespace ValneZa
         protected override List<PHParameterEntry> getAreaSubtraction(PHParameter parameter)
         {
             var parameterEntries = new List<PHParameterEntry>();
-            double key = Openings.Where(opening => opening is PH_Door && (opening as PH_Door).UValue > 0).Sum(door => door.Area);
-            if (key > 0)
+            double doorArea = Openings.Where(opening => opening is PH_Door door && door.UValue > 0).Sum(door => door.Area);
+            if (doorArea > 0)
             {
-                var associatedArea = this.Faces.First().Key;
-                var entry = parameter.AddEntry(key, this.RevitElementId, associatedArea);
+                var firstFaceKey = this.Faces.First().Key;
+                var entry = parameter.AddEntry(doorArea, this.RevitElementId, firstFaceKey);
                 parameterEntries.Add(entry);
             }
 

@@ -25,7 +25,7 @@ namespace ValneZa
         public bool IsSkylight()
         {
             bool isSkylight;
-            if (RevitElement is FamilyInstance && (RevitElement as FamilyInstance).Host.Category.Name.ToUpper().Contains("ROOF"))
+            if (RevitElement is FamilyInstance instance && instance.Host.Category.Name.ToUpper().Contains("ROOF"))
                 isSkylight = true;
             else isSkylight = false;
 

@@ -22,9 +22,9 @@ namespace ValneZa.AppFunctions
             else { collector.OfClass(typeof(ViewSchedule)); }
             IList<Element> viewsCollection = collector.ToElements();
 
-            foreach (Element vi in viewsCollection)
+            foreach (Element view in viewsCollection)
             {
-                if (((View)vi).Name == viewName)
+                if (view.Name == viewName)
                 { return true; }
             }
             return false;
@@ -45,7 +45,7 @@ namespace ValneZa.AppFunctions
         public static View Get3DViewByName(Document curDoc, string viewName)
         {
             FilteredElementCollector views = new FilteredElementCollector(curDoc);
-            return views.OfClass(typeof(View3D)).Cast<View>().FirstOrDefault(v => v.Name == viewName) as View;
+            return views.OfClass(typeof(View3D)).Cast<View>().FirstOrDefault(v => v.Name == viewName);
         }
 
         public static ViewSchedule GetScheduleByName(Document curDoc, string schedName)
