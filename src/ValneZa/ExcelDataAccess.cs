@@ -258,24 +258,24 @@ public class ExcelDataAccess : IDisposable
                 cell.Style.Border.Top.Color.SetColor((Color)format.BorderColor);
         }
 
-        if (format.BorderBot != null)
+        if (format.BorderBottom != null)
         {
-            cell.Style.Border.Bottom.Style = (ExcelBorderStyle)format.BorderBot;
-            if (format.BorderBot != ExcelBorderStyle.None && format.BorderColor != null)
+            cell.Style.Border.Bottom.Style = (ExcelBorderStyle)format.BorderBottom;
+            if (format.BorderBottom != ExcelBorderStyle.None && format.BorderColor != null)
                 cell.Style.Border.Bottom.Color.SetColor((Color)format.BorderColor);
         }
 
-        if (format.BorderLef != null)
+        if (format.BorderLeft != null)
         {
-            cell.Style.Border.Left.Style = (ExcelBorderStyle)format.BorderLef;
-            if (format.BorderLef != ExcelBorderStyle.None && format.BorderColor != null)
+            cell.Style.Border.Left.Style = (ExcelBorderStyle)format.BorderLeft;
+            if (format.BorderLeft != ExcelBorderStyle.None && format.BorderColor != null)
                 cell.Style.Border.Left.Color.SetColor((Color)format.BorderColor);
         }
 
-        if (format.BorderRig != null)
+        if (format.BorderRight != null)
         {
-            cell.Style.Border.Right.Style = (ExcelBorderStyle)format.BorderRig;
-            if (format.BorderRig != ExcelBorderStyle.None && format.BorderColor != null)
+            cell.Style.Border.Right.Style = (ExcelBorderStyle)format.BorderRight;
+            if (format.BorderRight != ExcelBorderStyle.None && format.BorderColor != null)
                 cell.Style.Border.Right.Color.SetColor((Color)format.BorderColor);
         }
     }

@@ -21,9 +21,9 @@ namespace ValneZa
         public Style.ExcelVerticalAlignment? VerAlign { get; set; }
 
         public Style.ExcelBorderStyle? BorderTop { get; set; }
-        public Style.ExcelBorderStyle? BorderBot { get; set; }
-        public Style.ExcelBorderStyle? BorderLef { get; set; }
-        public Style.ExcelBorderStyle? BorderRig { get; set; }
+        public Style.ExcelBorderStyle? BorderBottom { get; set; }
+        public Style.ExcelBorderStyle? BorderLeft { get; set; }
+        public Style.ExcelBorderStyle? BorderRight { get; set; }
         public bool? IsBold { get; set; }
         public bool? IsItalic { get; set; }
         public bool? IsUnderline { get; set; }
@@ -149,9 +149,9 @@ namespace ValneZa
         private void setBorderStyle(string top, string bottom, string left, string right)
         {
             BorderTop = getBorderStyleFromString(top);
-            BorderBot = getBorderStyleFromString(bottom);
-            BorderLef = getBorderStyleFromString(left);
-            BorderRig = getBorderStyleFromString(right);
+            BorderBottom = getBorderStyleFromString(bottom);
+            BorderLeft = getBorderStyleFromString(left);
+            BorderRight = getBorderStyleFromString(right);
         }
 
         private Style.ExcelBorderStyle? getBorderStyleFromString(string styleName)

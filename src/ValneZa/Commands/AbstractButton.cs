@@ -24,16 +24,16 @@ namespace ValneZa.Commands
             try
             {
                 // Add new tab if it does not already exists
-                bool NewTab = true;
+                bool newTab = true;
                 foreach (Autodesk.Windows.RibbonTab tab in Autodesk.Windows.ComponentManager.Ribbon.Tabs)
                 {
                     if (tab.Name == btn.TabLabel)
                     {
-                        NewTab = false;
+                        newTab = false;
                         break;
                     }
                 }
-                if (NewTab)
+                if (newTab)
                 {
                     application.CreateRibbonTab(btn.TabLabel);
                 }
@@ -49,8 +49,8 @@ namespace ValneZa.Commands
 
                 PushButtonData buttonData = new PushButtonData(btn.ButtonName, btn.ButtonLabel, btn.AssemblyName, btn.ClassName)
                 {
-                    Image = (ImageSource)bitmapToImageSource(btn.ImageSmall),
-                    LargeImage = (ImageSource)bitmapToImageSource(btn.ImageLarge)
+                    Image = bitmapToImageSource(btn.ImageSmall),
+                    LargeImage = bitmapToImageSource(btn.ImageLarge)
                 };
 
                 if (btn.RequiresLicense) buttonData.AvailabilityClassName = "ValneZa.Commands.CommandAvailability";
@@ -70,13 +70,13 @@ namespace ValneZa.Commands
             {
                 bitmap.Save(memory, ImageFormat.Png);
                 memory.Position = 0;
-                BitmapImage bitmapimage = new BitmapImage();
-                bitmapimage.BeginInit();
-                bitmapimage.StreamSource = memory;
-                bitmapimage.CacheOption = BitmapCacheOption.OnLoad;
-                bitmapimage.EndInit();
+                BitmapImage bitmapImage = new BitmapImage();
+                bitmapImage.BeginInit();
+                bitmapImage.StreamSource = memory;
+                bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
+                bitmapImage.EndInit();
 
-                return bitmapimage;
+                return bitmapImage;
             }
         }
 

@@ -165,9 +165,6 @@ namespace ValneZa.Commands
             List<string> log = new List<string>();
             log.Add(string.Format("Window Shading Analysis Log {0:yyyy-MM-dd HH:mm:ss}:\r\n", DateTime.Now));
 
-            // Get site/project location
-            SiteLocation loc = doc.SiteLocation;
-
             // View that we are in
             View vw = doc.ActiveView;
 
@@ -222,7 +219,6 @@ namespace ValneZa.Commands
             string logFileName = "PHLS_Window_Shading_Analysis.log";
             string logFilePath = System.IO.Path.Combine(filePath, logFileName);
             // ASK USER TO SELECT AN ELEMENT FOR SHADING ANALYSIS
-            Selection sel = uiDoc.Selection;
             ICollection<ElementId> selectedIds = uiDoc.Selection.GetElementIds();
             List<ElementId> elemsToAvoidList = new List<ElementId>();
             // No element Selected, ask the user to select a Wall
