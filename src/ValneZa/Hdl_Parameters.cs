@@ -83,9 +83,9 @@ namespace ValneZa
                 defs.Add(param.Definition);
             }
 
-            ElementId familySymbolParamId = family.GetFamilySymbolIds().First();
-            Element familySymbolParam = family.Document.GetElement(familySymbolParamId);
-            foreach (Parameter param in familySymbolParam.Parameters)
+            ElementId familySymbolId = family.GetFamilySymbolIds().First();
+            Element familySymbol = family.Document.GetElement(familySymbolId);
+            foreach (Parameter param in familySymbol.Parameters)
             {
                 defs.Add(param.Definition);
             }
@@ -215,8 +215,7 @@ namespace ValneZa
             Parameter param = GetParameterByName(element, entry.Parameter.Name, out bool isTypeParam);
             if (param == null)
             {
-                Exception ex = new Exception("Parameter \"" + entry.Parameter.Name + "\" not found in Revit.") { Source = "Missing Parameter" };
-                throw ex;
+                throw new Exception("Parameter \"" + entry.Parameter.Name + "\" not found in Revit.") { Source = "Missing Parameter" };
 
             }
 
