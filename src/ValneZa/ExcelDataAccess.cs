@@ -148,8 +148,8 @@ public class ExcelDataAccess : IDisposable
                 return "=" + curCell.Formula;
         }
 
-        if (getAsPercentage && curCell.Value != null)
-            return (Convert.ToDouble(curCell.Value) * 100).ToString();
+        if (getAsPercentage && double.TryParse(curCell.Value?.ToString(), out double number))
+            return (number * 100).ToString();
         return (curCell.Value ?? "").ToString();
     }
 
@@ -201,6 +201,8 @@ public class ExcelDataAccess : IDisposable
         }
         catch (Exception e)
         {
+            Log.Error(e, "Could not write to cell {SheetName}-{CellAddress} in the file {FilePath}.", 
+                cell.Worksheet.Name, cell.Address, FilePath);
             return null;
         }
     }
@@ -329,6 +331,8 @@ public class ExcelDataAccess : IDisposable
         catch (Exception e)
         {
             Log.Error(e, "Could not save excel file {FilePath}.", FilePath);
+            if (IsOpen) OpenWithInterop();
+            throw;
         }
         finally
         {

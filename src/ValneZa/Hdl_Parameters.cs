@@ -256,6 +256,7 @@ namespace ValneZa
                 if (element == null)
                 {
                     Log.Error("Error setting parameter \"{ParameterName}\" to the value \"{ExcelValue}\". An element with id \"{ElementId}\" could not be found.", entry.Parameter.Name, entry.ExcelValue, entry.RevitElementId);
+                    return false;
                 }
                 Parameter param = verifiedParameterTypeMatch(entry, element);
 

@@ -75,6 +75,11 @@ namespace Autodesk.Revit.DB
 
         public void RemovePaint(ElementId elementId, Face face) => setPaint(elementId, face, null);
 
+        public bool IsPainted(ElementId elementId, Face face) => Paints.ContainsKey((elementId.Value, face.Id));
+
+        // The model file was read whole when the document was opened: nothing of it stays open
+        public bool Close(bool saveModified) => true;
+
         private void setPaint(ElementId elementId, Face face, ElementId materialId)
         {
             if (face?.Owner.Document != this || face.Owner.Id != elementId)

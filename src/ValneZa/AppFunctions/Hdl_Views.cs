@@ -84,6 +84,7 @@ namespace ValneZa.AppFunctions
                 CopyPasteOptions options = new CopyPasteOptions();
                 if (schedElemIds.Count > 0)
                 { ElementTransformUtils.CopyElements(schedDoc, schedElemIds, doc, Autodesk.Revit.DB.Transform.Identity, options); }
+                schedDoc.Close(false);
             }
             return schedCount;
         }

@@ -157,7 +157,7 @@ namespace ValneZa.Commands
                         Hdl_Geometry.ExtractFacesRecursively(face, ref faces);
                         foreach (var f in faces)
                         {
-                            if (f.MaterialElementId != null && f.MaterialElementId != ElementId.InvalidElementId)
+                            if (doc.IsPainted(elem.Id, f))
                             {
                                 var mId = f.MaterialElementId;
                                 undoActions.Add(() => doc.Paint(elem.Id, f, mId));
@@ -323,7 +323,7 @@ namespace ValneZa.Commands
                     }
 
                     Action action;
-                    if (face.MaterialElementId != null && face.MaterialElementId != ElementId.InvalidElementId)
+                    if (doc.IsPainted(faceHost.Id, face))
                     {
                         var mId = face.MaterialElementId;
                         action = () => doc.Paint(faceHost.Id, face, mId);
@@ -430,7 +430,7 @@ namespace ValneZa.Commands
                             }
                             else
                             {
-                                if (selectedFace.MaterialElementId != null && selectedFace.MaterialElementId != ElementId.InvalidElementId)
+                                if (doc.IsPainted(selectedElement.Id, selectedFace))
                                 {
                                     var mId = selectedFace.MaterialElementId;
                                     faceWrapper.Action = () => doc.Paint(selectedElement.Id, selectedFace, mId);

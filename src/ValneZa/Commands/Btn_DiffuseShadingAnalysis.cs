@@ -107,7 +107,7 @@ namespace ValneZa.Commands
             Bitmap bitmap = new Bitmap(width, height);
 
             Graphics graphics = Graphics.FromImage(bitmap);
-            Pen pen = new Pen(System.Drawing.Color.Red);
+            using Pen pen = new Pen(System.Drawing.Color.Red);
 
             // Define a rectangle and draw it
             System.Drawing.Rectangle rectangle = new System.Drawing.Rectangle(50, 50, 200, 100);

@@ -72,7 +72,7 @@ namespace ValneZa.Commands
             AbstractButton button
             )
         {
-            frmShadingAnalysis shadingForm = new frmShadingAnalysis(); // Get their values and run the method
+            using frmShadingAnalysis shadingForm = new frmShadingAnalysis(); // Get their values and run the method
             if (shadingForm.ShowDialog() == System.Windows.Forms.DialogResult.OK) return ExecuteWindowShadingAnalysis(uiDoc, app, button);
             button.CommandCancelled = true;
 
@@ -189,7 +189,7 @@ namespace ValneZa.Commands
             string timeStampTZ = (TZ < 0 ? "-" : "+") + ts.Duration().ToString(@"hh\:mm") + " ";
 
             // ASK USER TO SELECT A CSV FILE THAT CONTAIN THE DATE AND TIME
-            FileOpenDialog fo = new FileOpenDialog(" txt |*.txt");
+            FileOpenDialog fo = new FileOpenDialog(" csv, txt |*.csv;*.txt");
             fo.Title = "Select a CSV file with dates to analyse";
             fo.Show();
             ModelPath csvfile = fo.GetSelectedModelPath();
@@ -212,6 +212,11 @@ namespace ValneZa.Commands
                 DateTime parsedDate;
                 if (DateTime.TryParse(csvLine, out parsedDate))
                     internalTimesList.Add(DateTimeOffset.Parse(parsedDate.ToString() + timeStampTZ, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal));
+            }
+            if (internalTimesList.Count == 0)
+            {
+                TaskDialog.Show("Date time file selection failled", "Provide a CSV file with date formated as 06/21/2023 13:00:00");
+                return Result.Failed;
             }
 
             // prepare the output file and path

@@ -177,6 +177,8 @@ public class Btn_InitialProjectSetup : AbstractButton, IButtonData
         string pathToSharedParameterFile = Hdl_FilesIO.GenerateTemporarySharedParamFile(dataSync.GetSharedParameterFileContent());
         doc.Application.SharedParametersFilename = pathToSharedParameterFile;
 
+        try
+        {
         // Get total num of parameters and their categories before anything: this is to notify the user of CreateSuccess/Skip/Fail from the ones we Tried to create.
         totalParamsWithCategories = dataSync.GetSharedParametersCategories(); //Returns Dictionary<string_name, HashSet<string>_categories>
 
@@ -192,10 +194,13 @@ public class Btn_InitialProjectSetup : AbstractButton, IButtonData
 
         newParams = tupleResult.Shared;
         failParams = tupleResult.Missing;
-
+        }
+        finally
+        {
         //Re-set original before finishing
         doc.Application.SharedParametersFilename = originalSharedParameterFile;
         File.Delete(pathToSharedParameterFile);
+        }
     }
 
     #endregion

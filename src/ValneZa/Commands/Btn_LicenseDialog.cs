@@ -61,6 +61,7 @@ namespace ValneZa.Commands
                             UseShellExecute = true
                         };
                         webpage2.Start();
+                        webpage2.Dispose();
                         break;
                     case TaskDialogResult.Close:
                         return Result.Cancelled;

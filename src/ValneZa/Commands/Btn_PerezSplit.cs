@@ -375,7 +375,7 @@ namespace ValneZa.Commands
 
 		private static double CalculateTrueSolarTime(double timeZone, double equationOfTime, double longitude, double decimaltime)
 		{
-			double TrueSolarTime = (((decimaltime) / 24) * 1440) + equationOfTime + (4 * longitude) - (60 * timeZone) % 1440;
+			double TrueSolarTime = ((((decimaltime) / 24) * 1440) + equationOfTime + (4 * longitude) - (60 * timeZone)) % 1440;
 			return TrueSolarTime;
 		}
 
@@ -440,7 +440,8 @@ namespace ValneZa.Commands
 		private static double CalculateDalightHoursForDayAsFractionOfMonth(DateTime date, double latitude)
 		{
 			//Below calcs are day X of year n calcs, they are *intermediate* variables, do not confuse them with final variables (SZA, etc...)
-			int nthDayOfYear = date.DayOfYear;
+			//The days are those of a 365 day year: in a leap year, 29 February counts as the 28th and later days move back one
+			int nthDayOfYear = DateTime.IsLeapYear(date.Year) && date.DayOfYear > 59 ? date.DayOfYear - 1 : date.DayOfYear;
 			int[] nArray = Enumerable.Range(1, 365).ToArray();
 			var hourlySunriseSunset = new double[nArray.Length];
 			foreach (var n in nArray)
@@ -664,7 +665,7 @@ namespace ValneZa.Commands
 			 * (Math.Sin(omegaEnd * (Math.PI / 180)) - Math.Sin(omegaStart * (Math.PI / 180)))
 			 - (Math.Cos(declination * (Math.PI / 180)) * Math.Sin(surfaceSlopeAngle * (Math.PI / 180))
 			 * Math.Sin(surfaceAzimuthAngle * (Math.PI / 180)))
-			 * (Math.Cos(omegaEnd * (Math.PI / 180)) - Math.Sin(omegaStart * (Math.PI / 180)));
+			 * (Math.Cos(omegaEnd * (Math.PI / 180)) - Math.Cos(omegaStart * (Math.PI / 180)));
 			double definition2 = Math.Cos((latitude) * (Math.PI / 180))
 			 * Math.Cos(declination * (Math.PI / 180))
 			 * (Math.Sin(omegaEnd * (Math.PI / 180)) - Math.Sin(omegaStart * (Math.PI / 180)))
